@@ -1,0 +1,78 @@
+using System;
+using System.Threading;
+using quamebex.FileWatcher.Queue;
+
+namespace quamebex.FileWatcher
+{
+    /// <summary>
+    /// Starts the depot watcher and a handler for the application's base directory on a thread of
+    /// its own, and tears them down in Stop.
+    /// </summary>
+    public class GTFileWatcherController : IDisposable
+    {
+        private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+
+        private readonly Thread _controllerThread;
+        private GTCadDepotWatcher _cadDepotEventHandler;
+        private GTFileEventHandler _fileEventHandler;
+
+        private readonly ManualResetEvent _waitingEvent = new ManualResetEvent(false);
+
+        public GTFileWatcherController()
+        {
+            Logger.Info("Start controller Thread");
+
+            _controllerThread = new(() =>
+            {
+                Logger.Info("Search folder {0}", GTGlobals.CadDepot);
+
+                _cadDepotEventHandler = new (GTGlobals.CadDepot);
+                _fileEventHandler = new (AppDomain.CurrentDomain.BaseDirectory);
+
+                _waitingEvent.WaitOne();
+
+                Logger.Info("Controller thread stopped");
+            });
+
+            _controllerThread.Start();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+            try
+            {
+                Stop();
+            }
+            catch 
+            {
+                // ignored
+            }
+
+            _waitingEvent.Dispose();
+        }
+
+        public void Stop()
+        {
+            try
+            {
+                // The waits are 10 ms each, so Stop returns without waiting for the threads to
+                // finish.
+                _fileEventHandler?.Stop();
+                _cadDepotEventHandler?.CadDepotWaitEvent.Set();
+                _cadDepotEventHandler?.CadDepotWatcher.Join(10);
+                _waitingEvent?.Set();
+                _controllerThread?.Join(10);
+            }
+            catch
+            {
+                // ignored
+            }
+        }
+    }
+}

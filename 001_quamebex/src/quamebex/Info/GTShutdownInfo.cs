@@ -1,0 +1,24 @@
+using quamebex.Config;
+using Shared.Info;
+
+namespace quamebex.Info;
+
+public class GTShutdownInfo : GTShutdownInfoDto
+{
+    private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+
+    /// <summary>
+    /// Errors are logged and not thrown, so shutdown can still finish when the hub is unreachable.
+    /// </summary>
+    public void SendShutdownInfo()
+    {
+        try
+        {
+            GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("SendShutdownInfo", GTServiceConfig.ComputerName, this);
+        }
+        catch (Exception e)
+        {
+            Logger.Error(e);
+        }
+    }
+}

@@ -1,0 +1,57 @@
+namespace quamebex.Properties
+{
+	using System;
+
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute( "System.Resources.Tools.StronglyTypedResourceBuilder", "16.0.0.0" )]
+	[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+	[global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
+	internal class Resources
+	{
+		private static global::System.Resources.ResourceManager resourceMan;
+		private static global::System.Globalization.CultureInfo resourceCulture;
+
+		[global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute( "Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode" )]
+		internal Resources()
+		{
+		}
+
+		[global::System.ComponentModel.EditorBrowsableAttribute( global::System.ComponentModel.EditorBrowsableState.Advanced )]
+		internal static global::System.Resources.ResourceManager ResourceManager
+		{
+			get
+			{
+				if ( object.ReferenceEquals( resourceMan, null ) )
+				{
+					global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager( "quamebex.Properties.Resources", typeof( Resources ).Assembly );
+					resourceMan = temp;
+				}
+				return resourceMan;
+			}
+		}
+
+		/// <summary>
+		///   Looks up a localized resource of type System.Byte[].
+		/// </summary>
+		internal static byte[] gt_user_x86e_win64
+		{
+			get
+			{
+				object obj = ResourceManager.GetObject( "gt_user_x86e_win64", resourceCulture );
+				return (( byte[] )( obj ));
+			}
+		}
+
+		[global::System.ComponentModel.EditorBrowsableAttribute( global::System.ComponentModel.EditorBrowsableState.Advanced )]
+		internal static global::System.Globalization.CultureInfo Culture
+		{
+			get
+			{
+				return resourceCulture;
+			}
+			set
+			{
+				resourceCulture = value;
+			}
+		}
+	}
+}
