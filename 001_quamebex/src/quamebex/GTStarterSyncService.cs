@@ -254,7 +254,7 @@ namespace quamebex
             {
                 // Per-machine config named after this host, relative to the working directory set
                 // in StartAsync.
-                var path = System.IO.Path.GetFullPath(@"conf\gt_service_" + Environment.MachineName + ".conf");
+                var path = System.IO.Path.GetFullPath(@"conf/gt_service_" + Environment.MachineName + ".conf");
                 if (!File.Exists(path))
                     return;
                 File.Delete(path);

@@ -5,12 +5,12 @@ using System.Runtime.Serialization;
 
 namespace quamebex.Config;
 
-using static Shared.Const.GTConsts;
+using static Shared.Const.GTAppConsts;
 
 [Serializable]
 public class GTServiceConfig : GTAbstractConfig
 {
-    private const string CfgFile = "conf\\gt_service_main.cfg";
+    private const string CfgFile = "conf/gt_service_main.cfg";
     public static string BaseUrl { get; internal set; }
 
     public const string Main = "main",
@@ -66,7 +66,7 @@ public class GTServiceConfig : GTAbstractConfig
     /// The main file is read here and again by TryReadConfigFile; the base constructor gets the
     /// same path, presumably for SetDefaults.
     /// </summary>
-    public GTServiceConfig() : base(Path.GetFullPath("conf\\gt_service_main.cfg"))
+    public GTServiceConfig() : base(Path.GetFullPath("conf/gt_service_main.cfg"))
     {
         string mainCfg = Path.GetFullPath(CfgFile);
 
@@ -76,7 +76,7 @@ public class GTServiceConfig : GTAbstractConfig
 
         // The per-machine file is chosen by ComputerName, which falls back to the machine name
         // unless set before construction.
-        string additionalCfg = Path.GetFullPath($"conf\\gt_service_{ComputerName}.cfg");
+        string additionalCfg = Path.GetFullPath($"conf/gt_service_{ComputerName}.cfg");
 
         if (File.Exists(additionalCfg))
             ConfRight = TryReadConfigFile(additionalCfg);

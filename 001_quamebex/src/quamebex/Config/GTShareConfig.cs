@@ -6,7 +6,7 @@ using Shared.Config;
 
 namespace quamebex.Config;
 
-using static Shared.Const.GTConsts;
+using static Shared.Const.GTAppConsts;
 
 [Serializable]
 public class GTShareConfig : GTAbstractConfig

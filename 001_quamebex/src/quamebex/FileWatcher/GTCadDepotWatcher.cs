@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using quamebex.Shared.Utils;
+using Shared.Utils;
 
 namespace quamebex.FileWatcher
 {

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using quamebex.FileWatcher.Queue;
-using quamebex.Shared.Utils;
+using Shared.Utils;
 
 namespace quamebex.FileWatcher
 {

@@ -5,8 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using quamebex.Config;
 using quamebex.Enums;
-using quamebex.Shared.Extensions;
-using quamebex.Shared.Utils;
+using Shared.Extensions;
+using Shared.Utils;
 
 namespace quamebex.FileWatcher.Queue
 {

@@ -121,7 +121,7 @@ namespace quamebex.FileWatcher.Queue
         public override void Enqueue(GTFileEvent fileEvent)
         {
             DoEnqueue(fileEvent, nameof(GTSatelliteShareQueue));
-            ReleaseThreadLock();
+            ReleaseThreadLock(0);
         }
 
         public override void StopThread()

@@ -19,6 +19,20 @@ namespace quamebex.Sync.Handler
 
 		public override bool DirExists( string path ) => false;
 
+		// The web server is only ever a sync source; GTSyncJob writes through the file system
+		// handler, so nothing is written here.
+		public override void CreateDirectory( string path ) => throw new System.NotSupportedException();
+
+		public override void MoveDirectory( string oldPath, string newPath ) => throw new System.NotSupportedException();
+
+		public override void DeleteFile( string path ) => throw new System.NotSupportedException();
+
+		public override void DeleteFolder( string folder, bool recursive = false ) => throw new System.NotSupportedException();
+
+		public override void SetTimeAndSecurityContext( string destinationFile, GTFileInfo key ) => throw new System.NotSupportedException();
+
+		public override void WriteFile( System.IO.Stream reader, string destination ) => throw new System.NotSupportedException();
+
 		public override System.IO.Stream GetFileReader( string file )
 		{
 			try

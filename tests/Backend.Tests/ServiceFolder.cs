@@ -1,0 +1,77 @@
+using System.IO.Compression;
+using quamebex;
+using quamebex.Config;
+using quamebex.FileWatcher.Queue;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Backend.Tests;
+
+/// <summary>
+/// A service folder laid out as at run time: &lt;root&gt;/tools/gardenor-service-latest, which is the
+/// working directory while a test runs, and the depot &lt;root&gt;/caddepot beside it.
+/// </summary>
+public sealed class ServiceFolder : IDisposable
+{
+    public string Root { get; }
+    public string Service { get; }
+    public string Depot { get; }
+
+    public ServiceFolder(string mainCfg = "service.type=main\nservice.rest.baseaddress=127.0.0.1\nservice.rest.port=5080\n")
+    {
+        Root = Path.Combine(Path.GetTempPath(), "backend-tests", Guid.NewGuid().ToString("N"));
+        Service = Path.Combine(Root, "tools", "gardenor-service-latest");
+        Depot = Path.Combine(Root, "caddepot");
+        Directory.CreateDirectory(Path.Combine(Service, "conf"));
+        Directory.CreateDirectory(Depot);
+        Write("conf/gt_service_main.cfg", mainCfg);
+        Environment.CurrentDirectory = Service;
+        GTAbstractQueue.DefaultDelay = 1;
+    }
+
+    /// <summary>Loads the config from conf/ the way the service does and makes it the global one.</summary>
+    public GTServiceConfig LoadConfig()
+    {
+        GTGlobals.Config = new GTServiceConfig();
+        GTGlobals.CadDepot = Depot;
+        return GTGlobals.Config;
+    }
+
+    public string Write(string relativePath, string text, string root = null)
+    {
+        var path = Path.Combine(root ?? Service, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    public static string ReadZip(string zipFile)
+    {
+        using var zip = ZipFile.OpenRead(zipFile);
+        using var reader = new StreamReader(zip.Entries[0].Open());
+        return reader.ReadToEnd();
+    }
+
+    public static void WaitUntil(Func<bool> condition, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < end, "timed out");
+            Thread.Sleep(100);
+        }
+    }
+
+    public void Dispose()
+    {
+        Environment.CurrentDirectory = AppContext.BaseDirectory;
+        try
+        {
+            Directory.Delete(Root, true);
+        }
+        catch
+        {
+            // watcher threads may still hold a file for a moment
+        }
+    }
+}
