@@ -1,8 +1,9 @@
 using System.Diagnostics;
 using System.ServiceProcess;
 using gardenor_control_service.Components;
-using gardenor_control_service.Config;
+using quamebex.Config;
 using gardenor_control_service.Connection;
+using quamebex.Connection;
 
 using Microsoft.Extensions.Hosting;
 

@@ -1,6 +1,6 @@
-using gardenor_control_service.Logging;
+using Shared.Logging;
 using System.Runtime.InteropServices;
-using static gardenor_control_service.Config.ConfManager;
+using static quamebex.Config.GTServiceConfig;
 
 namespace gardenor_control_service.VerifySignature;
 #pragma warning disable SYSLIB1054 // Von 'DllImport' zu 'LibraryImportAttribute' konvertieren, um die Source-Generierung für reguläre P/Invoke-Methodenkompilierung zur Kompilierzeit zu ermöglichen
@@ -58,6 +58,49 @@ internal struct CRYPTOAPI_BLOB
     /// Unmanaged memory; its lifetime is owned by whoever filled the blob.
     /// </summary>
     public IntPtr pbData;
+}
+
+/// <summary>
+/// The WinVerifyTrust request for one file: no UI, no revocation check, no state kept. Field order
+/// and types mirror the native structure.
+/// </summary>
+[StructLayout(LayoutKind.Sequential)]
+internal struct WINTRUST_DATA
+{
+    public uint cbStruct;
+    public IntPtr pPolicyCallbackData;
+    public IntPtr pSIPClientData;
+    public UiChoice dwUIChoice;
+    public RevocationCheckFlags fdwRevocationChecks;
+    public UnionChoice dwUnionChoice;
+    /// <summary>
+    /// The file info, copied to unmanaged memory that lives as long as the process.
+    /// </summary>
+    public IntPtr pFile;
+    public StateAction dwStateAction;
+    public IntPtr hWVTStateData;
+    public IntPtr pwszURLReference;
+    public TrustProviderFlags dwProvFlags;
+    public UIContext dwUIContext;
+    public IntPtr pSignatureSettings;
+
+    public WINTRUST_DATA(WINTRUST_FILE_INFO fileInfo)
+    {
+        cbStruct = (uint)Marshal.SizeOf(typeof(WINTRUST_DATA));
+        pPolicyCallbackData = IntPtr.Zero;
+        pSIPClientData = IntPtr.Zero;
+        dwUIChoice = UiChoice.NoUI;
+        fdwRevocationChecks = RevocationCheckFlags.None;
+        dwUnionChoice = UnionChoice.File;
+        pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WINTRUST_FILE_INFO)));
+        Marshal.StructureToPtr(fileInfo, pFile, false);
+        dwStateAction = StateAction.Ignore;
+        hWVTStateData = IntPtr.Zero;
+        pwszURLReference = IntPtr.Zero;
+        dwProvFlags = TrustProviderFlags.Safer;
+        dwUIContext = UIContext.Execute;
+        pSignatureSettings = IntPtr.Zero;
+    }
 }
 
 /// <summary>

@@ -1,3 +1,4 @@
+using gardenor_control_service.Const;
 using quamebex.Config;
 using quamebex.Quartz;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -10,7 +11,7 @@ namespace quamebex.Connection.Builder
         #region Constructors
 
         protected GTServiceConnection(string endpoint) : base(endpoint, GTServiceConfig.BaseUrl,
-            "YOUR_CONNECTION_ACCESS_KEY")
+            GTSecurityConsts.SignalRApiKey)
         {
         }
 

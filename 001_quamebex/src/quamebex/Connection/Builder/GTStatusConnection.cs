@@ -1,3 +1,4 @@
+using gardenor_control_service.Const;
 using quamebex.Config;
 using quamebex.Info;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -24,7 +25,7 @@ namespace quamebex.Connection.Builder
         #region Constructors
 
         public GTStatusConnection(bool isMain) : base("/status", GTServiceConfig.BaseUrl,
-            "YOUR_CONNECTION_ACCESS_KEY")
+            GTSecurityConsts.SignalRApiKey)
         {
             if (!isMain) return;
 

@@ -1,0 +1,19 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Shared.Const;
+
+namespace gardenor_control_service;
+
+public class Program
+{
+    private static void Main(string[] args)
+    {
+        IHost host = Host.CreateDefaultBuilder(args)
+            .UseWindowsService(options => { options.ServiceName = GTAppConsts.ControlServiceName; })
+            .ConfigureServices(services => { services.AddHostedService<GTStarterControlService>(); })
+            .Build();
+        // Blocks until the host shuts down; when run as a Windows service the service name set
+        // above is the one registered with the service manager.
+        host.Run();
+    }
+}
