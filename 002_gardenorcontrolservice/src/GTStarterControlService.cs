@@ -431,6 +431,7 @@ public class GTStarterControlService : BackgroundService
         {
             Logger.Error("The configuration file could not be read.");
             await StopAsync(new CancellationToken(true));
+            DoStop(-1);
         }
     }
 
