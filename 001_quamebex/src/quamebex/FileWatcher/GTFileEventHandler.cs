@@ -22,9 +22,9 @@ namespace quamebex.FileWatcher
 
         public GTFileEventHandler(string dir)
         {
-            // A trailing backslash is trimmed so "...\gardenor-service-latest\" is also seen as
+            // A trailing separator is trimmed so "...\gardenor-service-latest\" is also seen as
             // the service folder.
-            _isService = dir.TrimEnd('\\').EndsWith("gardenor-service-latest", StringComparison.OrdinalIgnoreCase);
+            _isService = dir.TrimEnd('\\', '/').EndsWith("gardenor-service-latest", StringComparison.OrdinalIgnoreCase);
             _workerQueue = new(dir);
 
             Logger.Info("Starting file system watcher for {0}", dir);

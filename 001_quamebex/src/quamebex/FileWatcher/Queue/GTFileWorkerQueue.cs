@@ -39,7 +39,7 @@ namespace quamebex.FileWatcher.Queue
         {
             _rootDir = dir;
             // The depot is taken to be the parent of the environment folder.
-            _cadDepot = Directory.GetParent(_rootDir.Trim('\\'))?.FullName;
+            _cadDepot = Directory.GetParent(_rootDir.TrimEnd('\\', '/'))?.FullName;
             SyncLockFile = Path.Combine(dir, ".syncLock");
 
             Logger.Info("Starting queue {0}", dir);
@@ -75,9 +75,9 @@ namespace quamebex.FileWatcher.Queue
                     break;
                 }
 
-                // Matches a whitelisted folder name between backslashes anywhere in the path, for
+                // Matches a whitelisted folder name between separators anywhere in the path, for
                 // example "...\software\x.dll".
-                if (!doSync && pushList.Any(x => fileEvent.FullPath.Contains("\\" + x + "\\")))
+                if (!doSync && pushList.Any(x => fileEvent.FullPath.Contains(Path.DirectorySeparatorChar + x + Path.DirectorySeparatorChar)))
                 {
                     doSync = true;
                 }

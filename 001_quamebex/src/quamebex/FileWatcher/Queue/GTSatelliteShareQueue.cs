@@ -106,7 +106,8 @@ namespace quamebex.FileWatcher.Queue
                         break;
                 } while (Delay == 0);
 
-                return false;
+                if (Delay != 0)
+                    return false;
             }
             catch (Exception e)
             {

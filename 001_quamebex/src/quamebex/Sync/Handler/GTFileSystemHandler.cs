@@ -276,10 +276,10 @@ namespace quamebex.Sync.Handler
 
 		private static bool CheckSafeFolder( string folder )
 		{
-			// Refuses drive roots, anything under the Windows folder, and the exact profile and
-			// Program Files folders. Their subfolders remain deletable.
+			// Refuses drive roots, anything under the Windows folder (where the system has one), and
+			// the exact profile and Program Files folders. Their subfolders remain deletable.
 			return new DirectoryInfo( folder ).Parent != null
-				&& !folder.StartsWith( Environment.GetFolderPath( Environment.SpecialFolder.Windows ) )
+				&& !( Environment.GetFolderPath( Environment.SpecialFolder.Windows ) is { Length: > 0 } windows && folder.StartsWith( windows ) )
 				&& folder != Environment.GetFolderPath( Environment.SpecialFolder.ApplicationData )
 				&& folder != Environment.GetFolderPath( Environment.SpecialFolder.UserProfile )
 				&& folder != Environment.GetFolderPath( Environment.SpecialFolder.Desktop )
