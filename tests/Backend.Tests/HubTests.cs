@@ -36,13 +36,16 @@ public sealed class HubTests : IDisposable
     }
 
     /// <summary>A main config whose hubs listen on a free loopback port.</summary>
-    internal static string MainConfig(string type = "main")
+    internal static string MainConfig(string type = "main") =>
+        $"service.type={type}\nservice.rest.baseaddress=127.0.0.1\nservice.rest.port={FreePort()}\nservice.add.firewall=0\n";
+
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return $"service.type={type}\nservice.rest.baseaddress=127.0.0.1\nservice.rest.port={port}\nservice.add.firewall=0\n";
+        return port;
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Compression;
 using quamebex;
 using quamebex.Config;
@@ -43,6 +44,44 @@ public sealed class ServiceFolder : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         return path;
+    }
+
+    /// <summary>Copies the programs built beside the tests into the service folder, as a publish does.</summary>
+    public void Install()
+    {
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+        {
+            var relative = Path.GetRelativePath(AppContext.BaseDirectory, file);
+            if (relative.StartsWith("conf") || relative.StartsWith("services") || relative.StartsWith("unknown"))
+            {
+                continue;
+            }
+
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(Service, relative))!);
+            File.Copy(file, Path.Combine(Service, relative), true);
+        }
+    }
+
+    /// <summary>Starts an installed program in the service folder, as its host would.</summary>
+    public Process Run(string exe)
+    {
+        return Process.Start(new ProcessStartInfo(Path.Combine(Service, exe))
+        {
+            WorkingDirectory = Service,
+            RedirectStandardOutput = true
+        });
+    }
+
+    public string Log(string logFile)
+    {
+        var path = Path.Combine(Service, logFile);
+        if (!File.Exists(path))
+        {
+            return string.Empty;
+        }
+
+        using var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        return reader.ReadToEnd();
     }
 
     public static string ReadZip(string zipFile)

@@ -77,8 +77,8 @@ namespace quamebex.Sync
                 return;
             Thread.Sleep(10);
             var mainWaitHandle = new CountdownEvent(1);
-            // Without a license, the sync is abandoned and shutdown info is sent; waitHandle is
-            // not signalled on this path either.
+            // Without a license, the sync is abandoned and shutdown info is sent; as in the
+            // cleanup below, the environment is freed for the next sync and waitHandle signalled.
             if (_needsLicense && !GTGlobals.LicenseManager.CheckOutLicense())
             {
                 var shutdownInfo = new GTShutdownInfo
@@ -90,6 +90,8 @@ namespace quamebex.Sync
                 Logger.Error("No valid license found on server {0}", GTGlobals.Config["service.lic.server"]);
                 Logger.Error("Synchronization disabled!");
                 shutdownInfo.SendShutdownInfo();
+                GTGlobals.EnvironmentsAtSync.Remove(environment);
+                waitHandle.Signal();
                 return;
             }
 
@@ -115,7 +117,7 @@ namespace quamebex.Sync
                 {
                     sw.Start();
                     _cadDepotChanged = _syncWorker.DoSync(sourceFolder,
-                        environment.TrimEnd('\\'), mainWaitHandle, updateInfo, _name);
+                        environment.TrimEnd('\\', '/'), mainWaitHandle, updateInfo, _name);
                     // Removes this method's own initial count so Wait returns once DoSync's
                     // pending work has signalled.
                     mainWaitHandle.Signal();

@@ -234,10 +234,19 @@ namespace quamebex.Sync.Handler
 				File.SetLastWriteTime( destinationFile, key.LastWriteTimeUtc );
 			}
 
-			FileInfo fi = new FileInfo( destinationFile );
-			SecurityIdentifier sid = new SecurityIdentifier( WellKnownSidType.WorldSid, null );
-			FileSecurity acl = fi.GetAccessControl();
-			acl.AddAccessRule( new FileSystemAccessRule( sid, FileSystemRights.ReadAndExecute, AccessControlType.Allow ) );
+			try
+			{
+				FileInfo fi = new FileInfo( destinationFile );
+				SecurityIdentifier sid = new SecurityIdentifier( WellKnownSidType.WorldSid, null );
+				FileSecurity acl = fi.GetAccessControl();
+				acl.AddAccessRule( new FileSystemAccessRule( sid, FileSystemRights.ReadAndExecute, AccessControlType.Allow ) );
+			}
+			catch ( Exception e )
+			{
+				// As in CreateDirectory, a failed ACL step is logged only at debug level; the file
+				// has already been written with its times.
+				Logger.Debug( e );
+			}
 		}
 
 		public override void WriteFile( Stream reader, string destination )

@@ -163,7 +163,7 @@ namespace quamebex.Sync.Handler
 			//
 			// Change done files to conf files for gardenor-service-latest folder.
 			//
-			if ( FolderPath.TrimEnd( '\\' ).EndsWith( "gardenor-service-latest", System.StringComparison.OrdinalIgnoreCase ) )
+			if ( FolderPath.TrimEnd( '\\', '/' ).EndsWith( "gardenor-service-latest", System.StringComparison.OrdinalIgnoreCase ) )
 			{
 				AdjustDoneFileExtensions( sourceFolder );
 			}
@@ -184,7 +184,7 @@ namespace quamebex.Sync.Handler
 
 		private static List<string> MakeFilesRelative( IEnumerable<GTFileInfo> directories, string rootPath )
 		{
-			return directories.Select( fi => fi.FullName.Substring( rootPath.Length ).TrimStart( '\\' ) ).ToList();
+			return directories.Select( fi => fi.FullName.Substring( rootPath.Length ).TrimStart( '\\', '/' ) ).ToList();
 		}
 
 		private bool SearchForDeletedFiles( IEnumerable<string> relativeSourceFiles )
@@ -202,7 +202,7 @@ namespace quamebex.Sync.Handler
 			}
 
 			Logger.Info( "Found {0} deleted file(s)", relativeFilesToDelete.Count() );
-			foreach ( string filePath in relativeFilesToDelete.Select( deletedFile => Combine( root, deletedFile.TrimStart( '\\' ) ) ) )
+			foreach ( string filePath in relativeFilesToDelete.Select( deletedFile => Combine( root, deletedFile.TrimStart( '\\', '/' ) ) ) )
 			{
 				Thread.Sleep( 1 );
 				try
@@ -216,7 +216,7 @@ namespace quamebex.Sync.Handler
 
 					// A ".conf" entry here stands for a local ".done" file, so the ".done" file is
 					// the one deleted.
-					if ( filePath.EndsWith( ".conf" ) && filePath.Contains( "gardenor-service-latest\\conf\\" ) )
+					if ( filePath.EndsWith( ".conf" ) && filePath.Contains( $"gardenor-service-latest{Path.DirectorySeparatorChar}conf{Path.DirectorySeparatorChar}" ) )
 					{
 						string doneFilePath = Path.ChangeExtension( filePath, ".done" );
 						Logger.Info( "Deleting file {0}", doneFilePath );

@@ -194,7 +194,7 @@ namespace quamebex.Sync.Worker
                     // progress and the countdown stay balanced.
                     if (!kvp.Value.EndsWith("gt_user_x86e_win64.dll"))
                     {
-                        if (ShouldRestartAfterCopy(kvp.Key, SourceHandler.GetRoot(), kvp.Value))
+                        if (ShouldRestartAfterCopy(kvp.Key, SourceHandler.FolderPath, kvp.Value))
                         {
                             Interlocked.Exchange(ref _restartRequired, 1);
                         }
