@@ -86,22 +86,22 @@ public sealed class HubTests : IDisposable
     {
         var scheduler = GTQuartzScheduler.GetInstance();
         await scheduler.StartJobAsync(ProbeJob.Create("Main", "Syncer"), ProbeJob.Later("Main", "Syncer"), false);
-        await scheduler.StartJobAsync(ProbeJob.Create("nas", GTQuartzScheduler.SatShare),
-            ProbeJob.Later("nas", GTQuartzScheduler.SatShare), false);
+        await scheduler.StartJobAsync(ProbeJob.Create("probe-share", GTQuartzScheduler.SatShare),
+            ProbeJob.Later("probe-share", GTQuartzScheduler.SatShare), false);
 
         _main.SatelliteConnection.DoInvoke("SyncNow");
         ServiceFolder.WaitUntil(() => ProbeJob.Runs("Main") == 1);
         _main.SatelliteConnection.DoInvoke("SyncSat", "another satellite");
         _main.SatelliteConnection.DoInvoke("SyncSat", GTServiceConfig.ComputerName);
         ServiceFolder.WaitUntil(() => ProbeJob.Runs("Main") == 2);
-        _satellite.MainConnection.DoInvoke("SyncSatShare", "nas");
-        ServiceFolder.WaitUntil(() => ProbeJob.Runs("nas") == 3);
+        _satellite.MainConnection.DoInvoke("SyncSatShare", "probe-share");
+        ServiceFolder.WaitUntil(() => ProbeJob.Runs("probe-share") == 3);
         _satellite.MainConnection.DoInvoke("SyncSharesNow");
-        ServiceFolder.WaitUntil(() => ProbeJob.Runs("nas") == 4);
+        ServiceFolder.WaitUntil(() => ProbeJob.Runs("probe-share") == 4);
 
         Assert.Equal(3, ProbeJob.Runs("Main"));
         scheduler.StopJob(new JobKey("Main", "Syncer"));
-        scheduler.StopJob(new JobKey("nas", GTQuartzScheduler.SatShare));
+        scheduler.StopJob(new JobKey("probe-share", GTQuartzScheduler.SatShare));
     }
 
     public void Dispose()

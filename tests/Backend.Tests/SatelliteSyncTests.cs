@@ -139,10 +139,10 @@ public class SatelliteSyncTests
     /// </summary>
     private static ServiceFolder SatelliteFolder(out string mainService, string extra = "")
     {
-        var mainRoot = Path.Combine(Path.GetTempPath(), "backend-tests", Guid.NewGuid().ToString("N"));
-        var mainDepot = Path.Combine(mainRoot, "caddepot");
-        mainService = Path.Combine(mainRoot, "tools", "gardenor-service-latest");
-        var folder = new ServiceFolder($"service.type=satellite\nservice.sync.source={mainDepot}\n{extra}");
+        var folder = new ServiceFolder();
+        var mainDepot = Path.Combine(folder.Root, "main", "caddepot");
+        mainService = Path.Combine(folder.Root, "main", "tools", "gardenor-service-latest");
+        folder.Write("conf/gt_service_main.cfg", $"service.type=satellite\nservice.sync.source={mainDepot}\n{extra}");
         foreach (var (file, text) in new[] { ("a.txt", "new a"), ("sub/new.txt", "new"), ("conf/x.cfg", "x=1"), ("quamebex.exe", "exe") })
         {
             File.SetLastWriteTimeUtc(folder.Write(file, text, mainService), SourceTime);

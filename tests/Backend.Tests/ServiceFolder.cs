@@ -65,11 +65,44 @@ public sealed class ServiceFolder : IDisposable
     /// <summary>Starts an installed program in the service folder, as its host would.</summary>
     public Process Run(string exe)
     {
-        return Process.Start(new ProcessStartInfo(Path.Combine(Service, exe))
+        var process = Process.Start(new ProcessStartInfo(Path.Combine(Service, exe))
         {
             WorkingDirectory = Service,
             RedirectStandardOutput = true
         });
+        process!.BeginOutputReadLine();
+        return process;
+    }
+
+    /// <summary>The running processes of an installed program, whoever started them.</summary>
+    public Process[] Processes(string exe)
+    {
+        return Process.GetProcesses().Where(process =>
+        {
+            try
+            {
+                return process.MainModule?.FileName == Path.Combine(Service, exe);
+            }
+            catch
+            {
+                return false;
+            }
+        }).ToArray();
+    }
+
+    /// <summary>Ends every program of the folder until none has come back for two seconds.</summary>
+    public void StopAll()
+    {
+        for (var quiet = 0; quiet < 20; quiet++)
+        {
+            foreach (var process in Processes("gardenor_control_service.exe").Concat(Processes("quamebex.exe")))
+            {
+                process.Kill();
+                quiet = 0;
+            }
+
+            Thread.Sleep(100);
+        }
     }
 
     public string Log(string logFile)
@@ -104,6 +137,7 @@ public sealed class ServiceFolder : IDisposable
     public void Dispose()
     {
         Environment.CurrentDirectory = AppContext.BaseDirectory;
+        StopAll();
         try
         {
             Directory.Delete(Root, true);
