@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using gardenor_control_service;
 using gardenor_control_service.Connection;
-using gardenor_control_service.Const;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Hosting.Internal;
@@ -26,12 +25,12 @@ public sealed class ControlServiceTests : IDisposable
         var service = Start(folder);
 
         ServiceFolder.WaitUntil(() => !File.Exists(done));
-        var client = KeyedClient("/main");
+        var client = HubTests.KeyedClient("/main");
         await client.StartAsync();
         await service.StopAsync(CancellationToken.None);
 
         Assert.True(_syncService.WaitForExit(5000));
-        await Assert.ThrowsAsync<HttpRequestException>(() => KeyedClient("/main").StartAsync());
+        await Assert.ThrowsAsync<HttpRequestException>(() => HubTests.KeyedClient("/main").StartAsync());
     }
 
     [Fact]
@@ -42,7 +41,7 @@ public sealed class ControlServiceTests : IDisposable
         folder.LoadConfig();
         var hubs = new GTConnectionController();
         string deleted = null;
-        var main = KeyedClient("/main");
+        var main = HubTests.KeyedClient("/main");
         main.On<string>("DeleteConf", name => deleted = name);
         await main.StartAsync();
         var service = Start(folder);
@@ -79,12 +78,6 @@ public sealed class ControlServiceTests : IDisposable
         _ = service.Run(_stopping.Token);
         return service;
     }
-
-    private static HubConnection KeyedClient(string endpoint) =>
-        new HubConnectionBuilder()
-            .WithUrl(GTServiceConfig.BaseUrl + endpoint,
-                options => options.Headers.Add(GTSecurityConsts.ApiKeyHeaderName, GTSecurityConsts.SignalRApiKey))
-            .Build();
 
     public void Dispose()
     {

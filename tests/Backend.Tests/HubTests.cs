@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using gardenor_control_service.Connection;
+using gardenor_control_service.Const;
 using Microsoft.AspNetCore.SignalR.Client;
 using quamebex.Config;
 using quamebex.Connection;
@@ -38,6 +39,13 @@ public sealed class HubTests : IDisposable
     /// <summary>A main config whose hubs listen on a free loopback port.</summary>
     internal static string MainConfig(string type = "main") =>
         $"service.type={type}\nservice.rest.baseaddress=127.0.0.1\nservice.rest.port={FreePort()}\nservice.add.firewall=0\n";
+
+    /// <summary>A hub client that carries the API key, as every connection of the programs does.</summary>
+    internal static HubConnection KeyedClient(string endpoint) =>
+        new HubConnectionBuilder()
+            .WithUrl(GTServiceConfig.BaseUrl + endpoint,
+                options => options.Headers.Add(GTSecurityConsts.ApiKeyHeaderName, GTSecurityConsts.SignalRApiKey))
+            .Build();
 
     internal static int FreePort()
     {

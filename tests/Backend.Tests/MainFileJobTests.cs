@@ -1,5 +1,4 @@
 using gardenor_control_service.Connection;
-using gardenor_control_service.Const;
 using Microsoft.AspNetCore.SignalR.Client;
 using quamebex;
 using quamebex.Config;
@@ -30,6 +29,7 @@ public class MainFileJobTests
         ServiceFolder.WaitUntil(() => File.Exists(env1Zip)
                                       && File.Exists(Path.Combine(folder.Depot, "env2", "gardenor_filetree_structure.zip")));
         Assert.Contains("a.txt", ServiceFolder.ReadZip(env1Zip));
+        Thread.Sleep(1000);
 
         File.AppendAllText(file, "more text");
         ServiceFolder.WaitUntil(() => ServiceFolder.ReadZip(env1Zip).Contains("\"Size\": 10"));
@@ -60,7 +60,7 @@ public class MainFileJobTests
         {
             using var watcher = new GTCadDepotWatcher(folder.Depot);
             ServiceFolder.WaitUntil(() => !Directory.Exists(Path.Combine(share, "env2")) && Directory.Exists(copy));
-            Thread.Sleep(500);
+            Thread.Sleep(1000);
 
             Directory.CreateDirectory(Path.Combine(env, "new"));
             ServiceFolder.WaitUntil(() => Directory.Exists(Path.Combine(copy, "new")));
@@ -95,10 +95,7 @@ public class MainFileJobTests
         var hubs = new GTConnectionController();
         GTGlobals.ConnectionHolder = new GTConnectionHolder(true);
         var syncNow = 0;
-        var satellite = new HubConnectionBuilder()
-            .WithUrl(GTServiceConfig.BaseUrl + "/satellite",
-                options => options.Headers.Add(GTSecurityConsts.ApiKeyHeaderName, GTSecurityConsts.SignalRApiKey))
-            .Build();
+        var satellite = HubTests.KeyedClient("/satellite");
         satellite.On("SyncNow", () => syncNow++);
         await satellite.StartAsync();
         var envZip = Path.Combine(folder.Depot, "env1", "gardenor_filetree_structure.zip");
@@ -108,7 +105,7 @@ public class MainFileJobTests
             using (new GTCadDepotWatcher(folder.Depot))
             {
                 ServiceFolder.WaitUntil(() => File.Exists(envZip));
-                Thread.Sleep(500);
+                Thread.Sleep(1000);
                 File.AppendAllText(Path.Combine(folder.Depot, "env1", "data", "data.txt"), "22");
                 ServiceFolder.WaitUntil(() => ServiceFolder.ReadZip(envZip).Contains("\"Size\": 3"));
                 Thread.Sleep(1000);

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using gardenor_control_service.Connection;
-using gardenor_control_service.Const;
 using Microsoft.AspNetCore.SignalR.Client;
 using quamebex;
 using quamebex.Config;
@@ -91,10 +90,10 @@ public class SatelliteSyncTests
         GTServiceConfig.BaseUrl = url;
         var hubs = new GTConnectionController();
         var reports = new List<string>();
-        var status = Listen("/status");
+        var status = HubTests.KeyedClient("/status");
         status.On<string, GTSatelliteInformationDto>("SendStatus", (name, info) => reports.Add("status " + info.ServiceType));
         status.On<string, GTShutdownInfoDto>("SendShutdownInfo", (name, info) => reports.Add("shutdown"));
-        var main = Listen("/main");
+        var main = HubTests.KeyedClient("/main");
         main.On<string, bool, string>("SatStarted", (name, started, error) => reports.Add($"started {started}"));
         Task.WaitAll(status.StartAsync(), main.StartAsync());
 
@@ -174,12 +173,6 @@ public class SatelliteSyncTests
     }
 
     private static string FreeLoopbackUrl() => "http://127.0.0.1:" + HubTests.FreePort();
-
-    private static HubConnection Listen(string endpoint) =>
-        new HubConnectionBuilder()
-            .WithUrl(GTServiceConfig.BaseUrl + endpoint,
-                options => options.Headers.Add(GTSecurityConsts.ApiKeyHeaderName, GTSecurityConsts.SignalRApiKey))
-            .Build();
 
     /// <summary>A web server on this machine that serves the files of one folder, as the http source expects.</summary>
     private sealed class FolderServer : IDisposable

@@ -127,10 +127,23 @@ public sealed class ServiceFolder : IDisposable
     public static void WaitUntil(Func<bool> condition, int seconds = 30)
     {
         var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
+        while (!Holds(condition))
         {
             Assert.True(DateTime.UtcNow < end, "timed out");
             Thread.Sleep(100);
+        }
+    }
+
+    /// <summary>A file that a watcher is rewriting at that moment does not hold yet.</summary>
+    private static bool Holds(Func<bool> condition)
+    {
+        try
+        {
+            return condition();
+        }
+        catch (Exception e) when (e is IOException or InvalidDataException)
+        {
+            return false;
         }
     }
 
