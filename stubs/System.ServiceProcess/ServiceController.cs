@@ -1,8 +1,9 @@
 // Stand-in for the Windows service manager (System.ServiceProcess.ServiceController), compiled in its
 // place off Windows. A service is registered by a file named after it in the folder "services" beside
-// the program, holding the full path of its executable. It is Running while a process of that
-// executable runs, whoever started it; Start starts the executable in its folder, Stop asks its
-// processes to end (SIGTERM, as a service stop lets the program shut down).
+// the program, holding the path of its executable (a relative path starts at the program's folder).
+// It is Running while a process of that executable runs, whoever started it; Start starts the
+// executable in its folder, Stop asks its processes to end (SIGTERM, as a service stop lets the
+// program shut down).
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 
@@ -35,7 +36,7 @@ public class ServiceController
             throw new InvalidOperationException($"Service {name} was not found on computer {machineName}.");
         }
 
-        _exePath = File.ReadAllText(registration).Trim();
+        _exePath = Path.GetFullPath(File.ReadAllText(registration).Trim(), AppContext.BaseDirectory);
         Refresh();
     }
 

@@ -62,7 +62,7 @@ public class SupervisionTests
         folder.Install();
         if (register)
         {
-            folder.Write($"services/{SyncService}", Path.Combine(folder.Service, "quamebex.exe"));
+            folder.Write($"services/{SyncService}", "quamebex.exe");
         }
 
         return folder;
