@@ -91,7 +91,7 @@ public sealed class ServiceFolder : IDisposable
     }
 
     /// <summary>Ends every program of the folder until none has come back for two seconds.</summary>
-    public void StopAll()
+    private void StopAll()
     {
         for (var quiet = 0; quiet < 20; quiet++)
         {
@@ -150,7 +150,12 @@ public sealed class ServiceFolder : IDisposable
     public void Dispose()
     {
         Environment.CurrentDirectory = AppContext.BaseDirectory;
-        StopAll();
+        // Only an installed folder runs programs of its own.
+        if (File.Exists(Path.Combine(Service, "gardenor_control_service.exe")))
+        {
+            StopAll();
+        }
+
         try
         {
             Directory.Delete(Root, true);
