@@ -105,7 +105,7 @@ public sealed class HubTests : IDisposable
         _satellite.MainConnection.DoInvoke("SyncSatShare", "probe-share");
         ServiceFolder.WaitUntil(() => ProbeJob.Runs("probe-share") == 3);
         _satellite.MainConnection.DoInvoke("SyncSharesNow");
-        ServiceFolder.WaitUntil(() => ProbeJob.Runs("probe-share") == 4);
+        ServiceFolder.WaitUntil(() => ProbeJob.Runs("probe-share") == 4 && ProbeJob.Runs("Main") == 3);
 
         Assert.Equal(3, ProbeJob.Runs("Main"));
         scheduler.StopJob(new JobKey("Main", "Syncer"));

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using gardenor_control_service.Connection;
@@ -89,12 +90,12 @@ public class SatelliteSyncTests
         folder.Install();
         GTServiceConfig.BaseUrl = url;
         var hubs = new GTConnectionController();
-        var reports = new List<string>();
+        var reports = new ConcurrentQueue<string>();
         var status = HubTests.KeyedClient("/status");
-        status.On<string, GTSatelliteInformationDto>("SendStatus", (name, info) => reports.Add("status " + info.ServiceType));
-        status.On<string, GTShutdownInfoDto>("SendShutdownInfo", (name, info) => reports.Add("shutdown"));
+        status.On<string, GTSatelliteInformationDto>("SendStatus", (name, info) => reports.Enqueue("status " + info.ServiceType));
+        status.On<string, GTShutdownInfoDto>("SendShutdownInfo", (name, info) => reports.Enqueue("shutdown"));
         var main = HubTests.KeyedClient("/main");
-        main.On<string, bool, string>("SatStarted", (name, started, error) => reports.Add($"started {started}"));
+        main.On<string, bool, string>("SatStarted", (name, started, error) => reports.Enqueue($"started {started}"));
         Task.WaitAll(status.StartAsync(), main.StartAsync());
 
         using var satellite = folder.Run("quamebex.exe");
@@ -106,7 +107,7 @@ public class SatelliteSyncTests
             Process.Start("kill", $"-TERM {satellite.Id}")!.WaitForExit();
 
             Assert.True(satellite.WaitForExit(10000));
-            Assert.Contains("shutdown", reports);
+            ServiceFolder.WaitUntil(() => reports.Contains("shutdown"));
         }
         finally
         {
