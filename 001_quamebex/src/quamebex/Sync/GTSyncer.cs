@@ -41,9 +41,12 @@ namespace quamebex.Sync
         {
             // Guard against a second concurrent sync of the same environment. Note the second
             // constructor skips this guard and never adds the entry.
-            if (GTGlobals.EnvironmentsAtSync.Contains(environment))
-                return;
-            GTGlobals.EnvironmentsAtSync.Add(environment);
+            lock (GTGlobals.EnvironmentsAtSync)
+            {
+                if (GTGlobals.EnvironmentsAtSync.Contains(environment))
+                    return;
+                GTGlobals.EnvironmentsAtSync.Add(environment);
+            }
             _needsLicense = needsLicense;
             _syncWorker = worker;
             _name = GTServiceConfig.ComputerName;
@@ -90,7 +93,8 @@ namespace quamebex.Sync
                 Logger.Error("No valid license found on server {0}", GTGlobals.Config["service.lic.server"]);
                 Logger.Error("Synchronization disabled!");
                 shutdownInfo.SendShutdownInfo();
-                GTGlobals.EnvironmentsAtSync.Remove(environment);
+                lock (GTGlobals.EnvironmentsAtSync)
+                    GTGlobals.EnvironmentsAtSync.Remove(environment);
                 waitHandle.Signal();
                 return;
             }
@@ -135,7 +139,8 @@ namespace quamebex.Sync
             {
                 // Cleanup always runs: frees the environment for the next sync, signals the
                 // caller, reports status, and removes the lock file.
-                GTGlobals.EnvironmentsAtSync.Remove(environment);
+                lock (GTGlobals.EnvironmentsAtSync)
+                    GTGlobals.EnvironmentsAtSync.Remove(environment);
                 sw.Stop();
                 Logger.Info("Synchronization of {0} took : {1}", Path.GetFileName(environment), sw.Elapsed);
                 waitHandle.Signal();
