@@ -44,15 +44,16 @@ public class SupervisionTests
     public void RestartMarkerOrUnregisteredSyncServiceHandsOverToTheUpdater(bool registered)
     {
         using var folder = Installed(register: registered);
-        var marker = folder.Write(".restart", string.Empty);
+        // Each case has one cause, so one updater and one line of restarts.
+        var marker = registered ? folder.Write(".restart", string.Empty) : null;
 
         var first = folder.Run("gardenor_control_service.exe");
 
         Assert.True(first.WaitForExit(30000));
         ServiceFolder.WaitUntil(() => folder.Processes("gardenor_control_service.exe").Length == 1);
         Assert.False(File.Exists(marker));
-        Assert.Contains(registered ? "Restart marker detected" : "is not registered",
-            string.Concat(Directory.GetFiles(folder.Service, "gardenor-control-service*").Select(File.ReadAllText)));
+        ServiceFolder.WaitUntil(() => string.Concat(Directory.GetFiles(folder.Service, "gardenor-control-service*")
+            .Select(File.ReadAllText)).Contains(registered ? "Restart marker detected" : "is not registered"));
     }
 
     /// <summary>An installed main folder whose sync service is registered and not running.</summary>
