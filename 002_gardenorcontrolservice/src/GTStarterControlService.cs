@@ -27,6 +27,7 @@ public class GTStarterControlService : BackgroundService
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
     private readonly IHostApplicationLifetime _hostApplicationLifetime;
+    private readonly Lock _componentsLock = new();
     private GTConnectionController? _apiController;
     private List<IGTManagedComponent>? _managedComponents;
 
@@ -51,6 +52,12 @@ public class GTStarterControlService : BackgroundService
         try
         {
             await Prepare();
+
+            // A bad config has already stopped the service in Prepare; nothing is started.
+            if (!GTGlobals.Config.ConfRight)
+            {
+                return;
+            }
 
             if (GTGlobals.Config.WebApiEnabled)
             {
@@ -130,13 +137,16 @@ public class GTStarterControlService : BackgroundService
     {
         try
         {
-            // Cleared first so CheckComponentsRunning in the loop cannot start components again
-            // while they are being stopped.
-            GTGlobals.ShouldRestart = false;
+            // Cleared first, under the lock that CheckComponentsRunning holds, so the loop cannot
+            // start components again while or after they are being stopped.
+            lock (_componentsLock)
+            {
+                GTGlobals.ShouldRestart = false;
 
-            // This is null when stop runs before BuildManagedComponents, for example during
-            // Prepare.
-            if (_managedComponents != null) StopComponents();
+                // This is null when stop runs before BuildManagedComponents, for example during
+                // Prepare.
+                if (_managedComponents != null) StopComponents();
+            }
             Logger.Info("Stopping control service.");
             GTGlobals.ConnectionHolder?.CloseConnections();
 
@@ -251,13 +261,16 @@ public class GTStarterControlService : BackgroundService
 
     private void CheckComponentsRunning()
     {
-        foreach (var component in _managedComponents!)
+        lock (_componentsLock)
         {
-            component.Refresh();
-            // Components are restarted only while ShouldRestart holds. StopAsync clears it.
-            if (!component.IsRunning && GTGlobals.ShouldRestart)
+            foreach (var component in _managedComponents!)
             {
-                StartComponent(component);
+                component.Refresh();
+                // Components are restarted only while ShouldRestart holds. StopAsync clears it.
+                if (!component.IsRunning && GTGlobals.ShouldRestart)
+                {
+                    StartComponent(component);
+                }
             }
         }
     }
@@ -271,13 +284,14 @@ public class GTStarterControlService : BackgroundService
         }
 
         // The rule is deleted by name before it is added, so repeated starts do not pile up
-        // duplicate rules.
+        // duplicate rules; the delete ends before the add starts, so it cannot remove the new rule.
         var processDelete = new Process();
         processDelete.StartInfo.FileName = Path.Combine(Environment.SystemDirectory, "netsh.exe");
         processDelete.StartInfo.Arguments = "advfirewall firewall delete rule name=\"GENIUS TOOLS Starter Control Service\"";
         processDelete.StartInfo.CreateNoWindow = true;
         processDelete.StartInfo.UseShellExecute = false;
         processDelete.Start();
+        processDelete.WaitForExit();
 
         var port = GTGlobals.Config["service.rest.port"];
         // An invalid port leaves the old rule deleted and no new rule added. The port is checked

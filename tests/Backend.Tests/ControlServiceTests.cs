@@ -59,8 +59,12 @@ public sealed class ControlServiceTests : IDisposable
         using var folder = new ServiceFolder("service.type=primary\nservice.add.firewall=0\n");
 
         Start(folder);
+        _syncService.Kill();
 
         ServiceFolder.WaitUntil(() => _lifetime.ApplicationStopping.IsCancellationRequested);
+        // No supervision pass follows: the stopped sync service is neither checked nor moved aside.
+        Thread.Sleep(6000);
+        Assert.True(File.Exists(Path.Combine(folder.Service, "quamebex.exe")));
     }
 
     /// <summary>

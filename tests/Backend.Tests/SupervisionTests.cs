@@ -19,6 +19,7 @@ public class SupervisionTests
         Assert.Contains("delete rule name=GENIUS TOOLS Starter Control Service", rules);
         Assert.Equal(ruleAdded, rules.Contains(
             $"add rule name=GENIUS TOOLS Starter Control Service protocol=TCP dir=in localport={port} "));
+        Assert.StartsWith("advfirewall firewall delete rule", rules);
         Assert.Equal(!ruleAdded, folder.Log("gardenor-control-service.log").Contains($"Invalid port '{port}'"));
     }
 
