@@ -20,6 +20,9 @@ public class MainFileJobTests
         folder.Write("env2/b.txt", "b", folder.Depot);
         var env1Zip = Path.Combine(folder.Depot, "env1", "gardenor_filetree_structure.zip");
         var depotZip = Path.Combine(folder.Depot, "gardenor_caddepot_structure.zip");
+        folder.Write("env1/old.txt", "o", folder.Depot);
+        // Disposed before its thread has made the file watcher.
+        new GTCadDepotWatcher(folder.Depot).Dispose();
 
         using var watcher = new GTCadDepotWatcher(folder.Depot);
 
@@ -33,6 +36,9 @@ public class MainFileJobTests
 
         File.AppendAllText(file, "more text");
         ServiceFolder.WaitUntil(() => ServiceFolder.ReadZip(env1Zip).Contains("\"Size\": 10"));
+        // The new name also stands earlier in the path.
+        File.Move(Path.Combine(folder.Depot, "env1", "old.txt"), Path.Combine(folder.Depot, "env1", "env1"));
+        ServiceFolder.WaitUntil(() => !ServiceFolder.ReadZip(env1Zip).Contains("old.txt"));
         Directory.CreateDirectory(Path.Combine(folder.Depot, "env3"));
         ServiceFolder.WaitUntil(() => ServiceFolder.ReadZip(depotZip).Contains("env3"));
         Directory.Move(Path.Combine(folder.Depot, "env2"), Path.Combine(folder.Root, "env2"));
@@ -51,7 +57,7 @@ public class MainFileJobTests
         folder.Write("env1/keep.txt", "keep", folder.Depot);
         folder.Write("env2/b.txt", "b", folder.Depot);
         var cfg = folder.Write("conf/gt_service_share_nas.cfg",
-            $"service.satellite.share={share}\nservice.environment.whitelist=env1\n");
+            $"service.satellite.share={share}\nservice.environment.whitelist=env3, env1\n");
         GTGlobals.SatelliteShares.Add(new GTShareConfig(cfg));
         var env = Path.Combine(folder.Depot, "env1");
         var copy = Path.Combine(share, "env1");

@@ -44,10 +44,16 @@ namespace Shared.Utils
         {
             string tempPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(tempPath);
-            File.Copy(file, Path.Combine(tempPath, Path.GetFileName(file)));
-            // Throws if zipFile already exists, so callers must remove it beforehand.
-            ZipFile.CreateFromDirectory(tempPath, zipFile);
-            Directory.Delete(tempPath, true);
+            try
+            {
+                File.Copy(file, Path.Combine(tempPath, Path.GetFileName(file)));
+                // Throws if zipFile already exists, so callers must remove it beforehand.
+                ZipFile.CreateFromDirectory(tempPath, zipFile);
+            }
+            finally
+            {
+                Directory.Delete(tempPath, true);
+            }
         }
 
         /// <summary>

@@ -85,9 +85,9 @@ namespace quamebex.FileWatcher
             try
             {
                 CadDepotWaitEvent.Set();
-                // Waits only 10 ms, so CleanUp may still be running when the file watcher and
-                // event are disposed below.
-                CadDepotWatcher.Join(10);
+                // Waits until the thread has created the file watcher and run CleanUp, so both
+                // are done before the file watcher and event are disposed below.
+                CadDepotWatcher.Join();
             }
             catch
             {

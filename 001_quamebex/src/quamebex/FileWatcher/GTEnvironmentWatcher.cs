@@ -37,7 +37,7 @@ namespace quamebex.FileWatcher
                 Logger.Info("Starting watcher thread for {0}", dir);
 
                 // The handler is created on the thread, so right after construction it may still
-                // be null; Stop copes with that.
+                // be null; Stop waits for the thread.
                 _fileEventHandler = new GTFileEventHandler(dir);
 
                 ResetEvent.WaitOne();
@@ -65,9 +65,8 @@ namespace quamebex.FileWatcher
             try
             {
                 ResetEvent.Set();
-                // After a 10 ms wait the handler may not exist yet, in which case it is not
-                // stopped.
-                _t.Join(10);
+                // Waits until the thread has created the handler, so it is always stopped.
+                _t.Join();
                 _fileEventHandler?.Stop();
             }
             catch

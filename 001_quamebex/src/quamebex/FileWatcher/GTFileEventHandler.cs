@@ -59,6 +59,7 @@ namespace quamebex.FileWatcher
 
         public void Stop()
         {
+            _fileSystemWatcher.EnableRaisingEvents = false;
             _workerQueue.StopThread();
         }
 

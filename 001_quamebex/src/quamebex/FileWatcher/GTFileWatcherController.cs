@@ -61,13 +61,13 @@ namespace quamebex.FileWatcher
         {
             try
             {
-                // The waits are 10 ms each, so Stop returns without waiting for the threads to
-                // finish.
+                // The controller thread is released and waited for first, so the handlers it
+                // creates exist before they are stopped; the depot watcher is waited for 10 ms.
+                _waitingEvent?.Set();
+                _controllerThread?.Join();
                 _fileEventHandler?.Stop();
                 _cadDepotEventHandler?.CadDepotWaitEvent.Set();
                 _cadDepotEventHandler?.CadDepotWatcher.Join(10);
-                _waitingEvent?.Set();
-                _controllerThread?.Join(10);
             }
             catch
             {

@@ -76,25 +76,17 @@ namespace quamebex.FileWatcher.Queue
         protected void DoWork()
         {
             // Counts down one second per loop; with DefaultDelay 10 the drain runs about 10 s
-            // after the last event.
-            while (Delay > 0)
+            // after the last event. When Dequeue stopped because a new event reset the delay, the
+            // wait starts again.
+            do
             {
-                Thread.Sleep(1000);
-                Interlocked.Decrement(ref Delay);
+                while (Delay > 0)
+                {
+                    Thread.Sleep(1000);
+                    Interlocked.Decrement(ref Delay);
+                }
             }
-
-            bool dequeueResult = Dequeue();
-
-            if (dequeueResult)
-            {
-                WaitForEvent();
-            }
-            else
-            {
-                // When Dequeue stopped because a new event reset the delay, the wait starts again;
-                // this recursion grows the stack with every such restart.
-                DoWork();
-            }
+            while (!Dequeue());
         }
 
         protected void ReleaseThreadLock(int timeout)
@@ -129,26 +121,24 @@ namespace quamebex.FileWatcher.Queue
 
         protected void WaitForEvent()
         {
-            if (IsInterrupted)
+            while (!IsInterrupted)
             {
-                Logger.Info("Queue is interrupted.");
-                return;
+                // One event serves every wait and is reset before the drain, so a signal sent while
+                // Dequeue runs starts the next drain at once.
+                SignalEvent ??= new ManualResetEvent(false);
+
+                SignalEvent.WaitOne();
+                SignalEvent.Reset();
+
+                if (IsInterrupted)
+                {
+                    return;
+                }
+
+                DoWork();
             }
 
-            // A fresh event is made for every wait, so a signal sent while Dequeue runs is lost on
-            // the old event.
-            SignalEvent?.Close();
-
-            SignalEvent = new ManualResetEvent(false);
-
-            SignalEvent.WaitOne();
-
-            if (IsInterrupted)
-            {
-                return;
-            }
-
-            DoWork();
+            Logger.Info("Queue is interrupted.");
         }
 
         ~GTAbstractQueue()

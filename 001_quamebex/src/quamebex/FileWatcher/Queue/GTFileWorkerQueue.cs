@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace quamebex.FileWatcher.Queue
             }
             return pushWhiteList.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
         }
-        public Dictionary<string, GTSatelliteShareQueue> SatShareQueue { get; } = [];
+        public ConcurrentDictionary<string, GTSatelliteShareQueue> SatShareQueue { get; } = new();
 
         public GTFileWorkerQueue(string dir)
         {
@@ -50,9 +51,11 @@ namespace quamebex.FileWatcher.Queue
 
             if (_rootDir.Contains(GTGlobals.CadDepot))
             {
-                // Fire and forget; until the task has run, SatShareQueue may be empty, so early
-                // events reach no share.
-                StartSatelliteSharesAsync(dir).ConfigureAwait(false);
+                // Fire and forget, a failure is logged; until the task has run, SatShareQueue may be
+                // empty, so early events reach no share.
+                StartSatelliteSharesAsync(dir).ContinueWith(task => Logger.Error(
+                    "Could not start share queues for {0}. \nError: {1}", dir, task.Exception),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
 
             // The worker thread begins by waiting, so the first events are handled only after
@@ -105,6 +108,16 @@ namespace quamebex.FileWatcher.Queue
 
                 WriteFileTreeStructure();
 
+            }
+            catch (Exception ex)
+            {
+                Logger.Error("Can not create JSON file. \nError: {0}", ex);
+                // A failed write removes the snapshot zip.
+                GTFileUtil.DeleteFile(Path.Combine(_rootDir, "gardenor_filetree_structure.zip"));
+            }
+
+            try
+            {
                 if (doSync)
                 {
                     Logger.Info("Send sync now to satellites and shares");
@@ -114,9 +127,7 @@ namespace quamebex.FileWatcher.Queue
             }
             catch (Exception ex)
             {
-                Logger.Error("Can not create JSON file. \nError: {0}", ex);
-                // A failed write removes the snapshot zip.
-                GTFileUtil.DeleteFile(Path.Combine(_rootDir, "gardenor_filetree_structure.zip"));
+                Logger.Error("Can not send sync now. \nError: {0}", ex);
             }
 
             if (File.Exists(SyncLockFile))
@@ -132,8 +143,8 @@ namespace quamebex.FileWatcher.Queue
 
             try
             {
-                // SatShareQueue is a plain Dictionary filled on another task; a change during this
-                // loop throws, and the catch only logs.
+                // SatShareQueue is filled on another task; a concurrent dictionary may change
+                // during this loop.
                 foreach (var value in SatShareQueue.Values)
                 {
                     value.Enqueue(fileEvent);
@@ -176,7 +187,7 @@ namespace quamebex.FileWatcher.Queue
 
             if (!share["service.environment.whitelist"].IsEmpty())
             {
-                var whitelist = share["service.environment.whitelist"].Split(',');
+                var whitelist = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
 
                 // The environment is the folder name of the root, compared without case against
                 // each whitelist entry.
@@ -281,13 +292,12 @@ namespace quamebex.FileWatcher.Queue
                     return;
                 }
 
-                var path = e.FullPath.Replace(e.Name, string.Empty);
+                // FullPath ends with Name, so cutting Name off its end leaves the root folder path.
+                var path = e.FullPath[..^e.Name.Length];
 
                 var nameList = new List<string>(e.OldName.Split('\\'));
 
-                // Only renames whose Name has no subfolder are applied; for nested ones the
-                // leftover path differs from the root and nothing changes.
-                if (path.Trim('\\') == DirObjs.FullName.Trim('\\'))
+                if (path.Trim('\\', '/') == DirObjs.FullName.Trim('\\', '/'))
                 {
                     ParseObjects(nameList, DirObjs, path, newName);
                 }

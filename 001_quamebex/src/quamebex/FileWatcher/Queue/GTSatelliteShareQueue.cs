@@ -160,22 +160,24 @@ namespace quamebex.FileWatcher.Queue
 
             foreach (var share in GTGlobals.SatelliteShares)
             {
-                var destEnvPaths = _worker.DestinationHandler.GetShareEnvs(share["service.satellite.share"]);
+                // Each share is listed and cleaned through its own destination handler.
+                var handler = share.ShareSyncWorker.DestinationHandler;
+                var destEnvPaths = handler.GetShareEnvs(share["service.satellite.share"]);
 
                 var absentEnvPaths = destEnvPaths.Except(envPaths).ToList();
 
                 // Take care of potential environment whitelist
-                var whiteEnv = share["service.environment.whitelist"].Split(',');
+                var whiteEnv = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                 if (!share["service.environment.whitelist"].IsEmpty())
                 {
                     absentEnvPaths.AddRange(envPaths.Except(whiteEnv));
                 }
 
-                foreach (var del in absentEnvPaths.Where(del => _worker.DestinationHandler.DirExists(
-                             _worker.DestinationHandler.Combine( share["service.satellite.share"], del))))
+                foreach (var del in absentEnvPaths.Where(del => handler.DirExists(
+                             handler.Combine( share["service.satellite.share"], del))))
                 {
-                    _worker.DestinationHandler.DeleteFolder(
-                        _worker.DestinationHandler.Combine( share["service.satellite.share"], del), true);
+                    handler.DeleteFolder(
+                        handler.Combine( share["service.satellite.share"], del), true);
                 }
             }
         }
@@ -277,7 +279,7 @@ namespace quamebex.FileWatcher.Queue
             var syncFile = Path.Combine(_environment, e.Name);
             try
             {
-                if (File.GetAttributes(syncFile).HasFlag(FileAttributes.Directory))
+                if (_worker.DestinationHandler.DirExists(syncFile))
                 {
                     _worker.DestinationHandler.DeleteFolder(syncFile, true);
                     Logger.Info("Directory {0} deleted.", syncFile);
