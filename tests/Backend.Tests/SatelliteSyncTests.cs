@@ -47,12 +47,27 @@ public class SatelliteSyncTests
 
         Assert.False(updated);
         Assert.False(File.Exists(Path.Combine(folder.Service, ".restart")));
+
+        // A folder that is syncing already is skipped, and the caller is still released.
+        lock (GTGlobals.EnvironmentsAtSync)
+            GTGlobals.EnvironmentsAtSync.Add(folder.Service + Path.DirectorySeparatorChar);
+        try
+        {
+            Update(folder, main, new GTSyncWorker<GTFileSystemHandler, GTFileSystemHandler>(), () => updated = true);
+        }
+        finally
+        {
+            lock (GTGlobals.EnvironmentsAtSync)
+                GTGlobals.EnvironmentsAtSync.Remove(folder.Service + Path.DirectorySeparatorChar);
+        }
+
+        Assert.False(updated);
     }
 
     [Fact]
     public void SyncJobKeepsOfferedWhitelistedEnvironmentsAndIsRefusedTheirSync()
     {
-        using var folder = SatelliteFolder(out var main, "service.environment.whitelist=env1,env3\n");
+        using var folder = SatelliteFolder(out var main, "service.environment.whitelist=env1, env3\n");
         Directory.CreateDirectory(Path.Combine(folder.Depot, "old"));
         Directory.CreateDirectory(Path.Combine(folder.Depot, "env2"));
 

@@ -71,9 +71,16 @@ namespace quamebex.Sync
                 GTQuartzScheduler.GetInstance().StartJobAsync(Job, Trigger, true).ConfigureAwait(false);
 #pragma warning restore CS4014
                 // The event is created only after scheduling starts. Stop called before that point
-                // finds it null, and the exception is swallowed.
+                // finds it null, and the exception is swallowed. The interrupt of Stop or Dispose
+                // also ends the wait.
                 _waitEvent = new ManualResetEvent(false);
-                _waitEvent.WaitOne();
+                try
+                {
+                    _waitEvent.WaitOne();
+                }
+                catch (ThreadInterruptedException)
+                {
+                }
             });
             _thread.Start();
         }
@@ -93,7 +100,7 @@ namespace quamebex.Sync
         {
             if (disposing)
             {
-                _waitEvent.Dispose();
+                _waitEvent?.Dispose();
             }
             try
             {

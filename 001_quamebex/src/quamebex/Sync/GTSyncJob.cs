@@ -90,10 +90,10 @@ namespace quamebex.Sync
                 var toDelete = oldEnvs.Except(environmentNames, StringComparer.OrdinalIgnoreCase).ToList();
 
                 // With a non-empty whitelist, offered environments not on it are deleted too.
-                // Entries are split on commas without trimming, so "a, b" does not match "b".
+                // Entries are split on commas and trimmed, so "a, b" matches "b".
                 if (!GTGlobals.Config["service.environment.whitelist"].IsEmpty())
                 {
-                    var whitelist = GTGlobals.Config["service.environment.whitelist"].Split(',');
+                    var whitelist = GTGlobals.Config["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                     toDelete.AddRange(environmentNames.Except(whitelist, StringComparer.OrdinalIgnoreCase));
                 }
 

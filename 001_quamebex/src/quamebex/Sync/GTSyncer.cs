@@ -39,12 +39,16 @@ namespace quamebex.Sync
         public GTSyncer(string sourceFolder, string environment, IGTSyncWorker worker, CountdownEvent waitHandle,
             Action action = null, bool needsLicense = true, bool sync = false)
         {
-            // Guard against a second concurrent sync of the same environment. Note the second
-            // constructor skips this guard and never adds the entry.
+            // Guard against a second concurrent sync of the same environment; the skipped sync
+            // still signals, so a caller waiting on it returns. Note the second constructor skips
+            // this guard and never adds the entry.
             lock (GTGlobals.EnvironmentsAtSync)
             {
                 if (GTGlobals.EnvironmentsAtSync.Contains(environment))
+                {
+                    waitHandle.Signal();
                     return;
+                }
                 GTGlobals.EnvironmentsAtSync.Add(environment);
             }
             _needsLicense = needsLicense;

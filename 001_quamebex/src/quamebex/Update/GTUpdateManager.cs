@@ -36,8 +36,8 @@ namespace quamebex.Update
             UpdateIsRunning = false;
             if (GTGlobals.Config["service.update.source"].IsEmpty())
                 return;
-            // Count 1 matches the single Signal in GTSyncer.DoWork. If GTSyncer returns early
-            // because the folder is already syncing, nothing signals and this Wait blocks.
+            // Count 1 matches the single Signal in GTSyncer, also when the folder is already
+            // syncing and it returns early.
             var waitHandle = new CountdownEvent(1);
             Action action = UpdateService;
             // ReSharper disable once ObjectCreationAsStatement

@@ -42,11 +42,11 @@ namespace quamebex.Sync.Handler
 
             string path = Combine(source, metaData.Name);
 
-            // These suffixes use backslashes, so they match only when Combine leaves them in
-            // place.
-            if (path.EndsWith("configuration\\database\\Backup", StringComparison.OrdinalIgnoreCase) ||
-                path.EndsWith("configuration\\database\\BackupBeforeUpgrade", StringComparison.OrdinalIgnoreCase) ||
-                path.EndsWith("configuration\\database\\BackupDefaultAuth", StringComparison.OrdinalIgnoreCase))
+            // These suffixes use backslashes, so the path is compared with either separator as a
+            // backslash.
+            if (path.Replace('/', '\\').EndsWith("configuration\\database\\Backup", StringComparison.OrdinalIgnoreCase) ||
+                path.Replace('/', '\\').EndsWith("configuration\\database\\BackupBeforeUpgrade", StringComparison.OrdinalIgnoreCase) ||
+                path.Replace('/', '\\').EndsWith("configuration\\database\\BackupDefaultAuth", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

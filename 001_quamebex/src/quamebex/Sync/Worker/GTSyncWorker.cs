@@ -65,6 +65,8 @@ namespace quamebex.Sync.Worker
 
             ResetLists();
             _restartRequired = 0;
+            _filesToCopy = 0;
+            _sizeToCopy = 0;
 
             // The old file tree is deleted first, so the check below only sees a tree fetched
             // during this run.
@@ -284,9 +286,10 @@ namespace quamebex.Sync.Worker
             }
 
             // This assumes FullName begins with the root. For example, root "/env" and file
-            // "/env/conf/a.cfg" give "conf/a.cfg".
+            // "/env/conf/a.cfg" give "conf/a.cfg"; either separator may follow "conf".
             var relativePath = sourceFile.FullName.Substring(sourceRoot.Length).TrimStart('\\', '/');
-            return relativePath.StartsWith("conf" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
+            return relativePath.StartsWith("conf\\", StringComparison.OrdinalIgnoreCase)
+                   || relativePath.StartsWith("conf/", StringComparison.OrdinalIgnoreCase)
                    || relativePath.Equals("conf", StringComparison.OrdinalIgnoreCase);
         }
         #endregion
