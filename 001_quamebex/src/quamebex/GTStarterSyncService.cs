@@ -131,14 +131,22 @@ namespace quamebex
 
         /// <summary>
         /// Shutdown order: release the license, stop the watcher and scheduler, then close
-        /// connections. Exceptions are swallowed so base.StopAsync always runs.
+        /// connections. Exceptions are logged; a failed license release does not keep the rest
+        /// from stopping, and base.StopAsync always runs.
         /// </summary>
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
             try
             {
                 Logger.Info("Stopping service.");
-                GTLicenseManager.UnLoad();
+                try
+                {
+                    GTLicenseManager.UnLoad();
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e);
+                }
                 Logger.Info("Stopping caddepot watcher");
                 _fileWatcherController?.Stop();
                 _syncInitializer?.Stop();
@@ -172,8 +180,9 @@ namespace quamebex
                     GTGlobals.ConnectionHolder?.CloseConnections();
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Logger.Error(e);
             }
             finally
             {
@@ -188,14 +197,16 @@ namespace quamebex
 
         /// <summary>
         /// A share is registered only when its destination folder exists or can be created. Stale
-        /// environment cleanup runs in the background and is not awaited.
+        /// environment cleanup runs in the background and is not awaited; a failure is logged.
         /// </summary>
         private static void AddShare(GTShareConfig share, List<string> allEnvironments)
         {
             if (!CheckSatSharePath(share))
                 return;
             GTGlobals.SatelliteShares.Add(share);
-            DeleteFalseSharesAsync(share, allEnvironments).ConfigureAwait(false);
+            DeleteFalseSharesAsync(share, allEnvironments).ContinueWith(task => Logger.Error(
+                "Could not delete false shares of {0}. \nError: {1}", share["service.satellite.share"], task.Exception),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private static bool CheckSatSharePath(GTShareConfig share)
@@ -231,7 +242,7 @@ namespace quamebex
 
                 var envsToDelete = shareEnvs.Except(allEnvironments).ToList();
                 //delete not whitelisted environments
-                var whitelistenvs = share["service.environment.whitelist"].Split(',');
+                var whitelistenvs = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                 // Split on an empty string yields one empty entry, so the check uses the raw
                 // setting rather than the split result.
                 if (!share["service.environment.whitelist"].IsEmpty())

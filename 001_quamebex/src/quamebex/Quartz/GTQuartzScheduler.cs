@@ -14,6 +14,8 @@ namespace quamebex.Quartz
 	/// </summary>
 	public class GTQuartzScheduler
 	{
+		private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+
 		/// <summary>
 		/// The scheduler instance.
 		/// </summary>
@@ -24,9 +26,9 @@ namespace quamebex.Quartz
 		/// </summary>
 		private GTQuartzScheduler()
 		{
-			// Startup is fire-and-forget. A job scheduled before GetScheduler completes will see a
-			// null _scheduler.
-			StartSchedulerAsync().ConfigureAwait( false );
+			// Startup is not awaited here; StartJobAsync waits for it, so a job scheduled right
+			// after first use finds the scheduler.
+			_started = StartSchedulerAsync();
 		}
 
 		public const string SatShare = "SatShare";
@@ -38,22 +40,26 @@ namespace quamebex.Quartz
 
 		private IScheduler _scheduler;
 
+		private readonly Task _started;
+
 		/// <summary>
-		/// All failures, including a duplicate job key, are swallowed, and the job is not
+		/// All failures, including a duplicate job key, are logged, and the job is not
 		/// scheduled.
 		/// </summary>
 		public async Task StartJobAsync( IJobDetail job, ITrigger trigger, bool triggerJob )
 		{
 			try
 			{
+				await _started.ConfigureAwait( true );
 				await _scheduler.ScheduleJob( job, trigger ).ConfigureAwait( true );
 				if ( triggerJob )
 				{
 					await TriggerJobAsync( job.Key.Name, job.Key.Group ).ConfigureAwait( true );
 				}
 			}
-			catch
+			catch ( Exception ex )
 			{
+				Logger.Error( "Could not schedule job {0}. \nError: {1}", job.Key, ex );
 			}
 		}
 

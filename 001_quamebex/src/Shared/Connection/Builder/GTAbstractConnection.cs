@@ -13,6 +13,7 @@ public abstract class GTAbstractConnection
     protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     public readonly HubConnection Connection;
     private Action _lastInvokeAction;
+    private bool _closed;
 
     protected GTAbstractConnection(string endpoint, string baseUrl, string apiKey)
     {
@@ -23,7 +24,29 @@ public abstract class GTAbstractConnection
         Connection.Reconnecting += Connection_Reconnecting;
         Connection.Reconnected += Connection_Reconnected;
         // Start is not awaited; invokes made before it finishes will fail and are only logged.
-        Connection.StartAsync().ConfigureAwait(true);
+        _ = StartConnectionAsync();
+    }
+
+    /// <summary>
+    /// Automatic reconnect does not cover the first start, so a failed start is logged and tried
+    /// again after the retry policy's delay until it succeeds or the connection is closed.
+    /// </summary>
+    private async Task StartConnectionAsync()
+    {
+        while (!_closed)
+        {
+            try
+            {
+                await Connection.StartAsync().ConfigureAwait(true);
+                return;
+            }
+            catch (Exception e)
+            {
+                Logger.Error("Connection could not be started. \nError: {0}", e.Message);
+            }
+
+            await Task.Delay(new GTRetryPolicy().NextRetryDelay(null).Value).ConfigureAwait(true);
+        }
     }
 
     private Task Connection_Closed(Exception arg)
@@ -48,6 +71,7 @@ public abstract class GTAbstractConnection
 
     public void CloseConnection()
     {
+        _closed = true;
         Connection.StopAsync().ConfigureAwait(true);
     }
 

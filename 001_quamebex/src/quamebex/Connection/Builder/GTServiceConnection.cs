@@ -21,7 +21,9 @@ namespace quamebex.Connection.Builder
 
         protected static void DoSyncAll()
         {
-            GTQuartzScheduler.GetInstance().TriggerJobGroupAsync().ConfigureAwait(false);
+            GTQuartzScheduler.GetInstance().TriggerJobGroupAsync().ContinueWith(task =>
+                Logger.Error("Could not trigger the sync jobs. \nError: {0}", task.Exception),
+                TaskContinuationOptions.OnlyOnFaulted);
         }
 
         #endregion
