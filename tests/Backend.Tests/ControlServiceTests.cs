@@ -56,15 +56,14 @@ public sealed class ControlServiceTests : IDisposable
     [Fact]
     public void BadConfigStopsTheControlService()
     {
-        using var folder = new ServiceFolder("service.type=primary\nservice.add.firewall=0\n");
+        using var folder = new ServiceFolder("service.type=main\nservice.sync.handler=ftp\nservice.use.webapi=0\nservice.add.firewall=0\n");
+        var done = folder.Write("conf/gt_service_sat1.done", string.Empty);
 
         Start(folder);
-        _syncService.Kill();
 
         ServiceFolder.WaitUntil(() => _lifetime.ApplicationStopping.IsCancellationRequested);
-        // No supervision pass follows: the stopped sync service is neither checked nor moved aside.
-        Thread.Sleep(6000);
-        Assert.True(File.Exists(Path.Combine(folder.Service, "quamebex.exe")));
+        // Nothing after the config check runs, so the main's done files stay.
+        Assert.True(File.Exists(done));
     }
 
     /// <summary>

@@ -107,7 +107,6 @@ namespace quamebex.FileWatcher.Queue
                 }
 
                 WriteFileTreeStructure();
-
             }
             catch (Exception ex)
             {
