@@ -44,9 +44,10 @@ namespace quamebex.Sync.Handler
 
             // These suffixes use backslashes, so the path is compared with either separator as a
             // backslash.
-            if (path.Replace('/', '\\').EndsWith("configuration\\database\\Backup", StringComparison.OrdinalIgnoreCase) ||
-                path.Replace('/', '\\').EndsWith("configuration\\database\\BackupBeforeUpgrade", StringComparison.OrdinalIgnoreCase) ||
-                path.Replace('/', '\\').EndsWith("configuration\\database\\BackupDefaultAuth", StringComparison.OrdinalIgnoreCase))
+            string backslashPath = path.Replace('/', '\\');
+            if (backslashPath.EndsWith("configuration\\database\\Backup", StringComparison.OrdinalIgnoreCase) ||
+                backslashPath.EndsWith("configuration\\database\\BackupBeforeUpgrade", StringComparison.OrdinalIgnoreCase) ||
+                backslashPath.EndsWith("configuration\\database\\BackupDefaultAuth", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
