@@ -29,9 +29,8 @@ public class MainFileJobTests
         var depotList = ServiceFolder.ReadZip(depotZip);
         Assert.Contains("env1", depotList);
         Assert.Contains("env2", depotList);
-        ServiceFolder.WaitUntil(() => File.Exists(env1Zip)
+        ServiceFolder.WaitUntil(() => ServiceFolder.ReadZip(env1Zip).Contains("a.txt")
                                       && File.Exists(Path.Combine(folder.Depot, "env2", "gardenor_filetree_structure.zip")));
-        Assert.Contains("a.txt", ServiceFolder.ReadZip(env1Zip));
         Thread.Sleep(1000);
 
         File.AppendAllText(file, "more text");
