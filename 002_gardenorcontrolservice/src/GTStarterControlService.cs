@@ -467,11 +467,11 @@ public class GTStarterControlService : BackgroundService
         var version = $"Version: {typeof(GTStarterControlService).Assembly.GetName().Version}";
         var fileVersionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gardenor_control_service.exe"));
 
-        var version2 = $"Build: {fileVersionInfo.FileVersion}";
+        var build = $"Build: {fileVersionInfo.FileVersion}";
         var line2 = "* " + new string(' ', ((64 - version.Length) / 2)) + version + new string(' ', ((64 - version.Length) / 2));
-        var line22 = "* " + new string(' ', ((64 - version2.Length) / 2)) + version2 + new string(' ', ((64 - version2.Length) / 2));
+        var buildLine = "* " + new string(' ', ((64 - build.Length) / 2)) + build + new string(' ', ((64 - build.Length) / 2));
         Logger.Info(HeaderFormat, line2, new string(' ', 66 - line2.Length));
-        Logger.Info(HeaderFormat, line22, new string(' ', 66 - line22.Length));
+        Logger.Info(HeaderFormat, buildLine, new string(' ', 66 - buildLine.Length));
         Logger.Info("*{0}*", new string(' ', 66));
 
         var mode = $"Mode: {GTGlobals.Config["service.type"]} ";

@@ -242,11 +242,11 @@ namespace quamebex
 
                 var envsToDelete = shareEnvs.Except(allEnvironments).ToList();
                 //delete not whitelisted environments
-                var whitelistenvs = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
+                var whitelistEnvs = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                 // Split on an empty string yields one empty entry, so the check uses the raw
                 // setting rather than the split result.
                 if (!share["service.environment.whitelist"].IsEmpty())
-                    envsToDelete.AddRange(allEnvironments.Except(whitelistenvs));
+                    envsToDelete.AddRange(allEnvironments.Except(whitelistEnvs));
 
                 // Only folders that still exist are deleted, so listing an environment under both
                 // rules does no harm.
@@ -293,16 +293,16 @@ namespace quamebex
             }
         }
 
-        private static void GetSatelliteInfo()
+        private static void SendSatelliteStatus()
         {
             var inf = new GTSatelliteInformation { Status = "Running" };
-            inf.SendStatusAsync();
+            inf.SendStatus();
         }
 
-        private static void GetSatelliteInfo(GTShareConfig share)
+        private static void SendSatelliteStatus(GTShareConfig share)
         {
             var inf = new GTSatelliteInformation(share) { Status = "Running" };
-            inf.SendStatusAsync();
+            inf.SendStatus();
         }
 
         /// <summary>
@@ -429,7 +429,7 @@ namespace quamebex
                 Logger.Info("Found satellite share {0}, path: {1}, handled via {2}", share["service.share.name"],
                     share["service.satellite.share"], share["service.share.handler"]);
 
-                GetSatelliteInfo(share);
+                SendSatelliteStatus(share);
                 if (!share["service.environment.whitelist"].IsEmpty())
                     Logger.Info("Following Environments will be shared: {0}",
                         share["service.environment.whitelist"]);
@@ -461,7 +461,7 @@ namespace quamebex
 
         private void StartSatellite()
         {
-            GetSatelliteInfo();
+            SendSatelliteStatus();
             _syncInitializer = new GTSyncInitializer();
         }
 

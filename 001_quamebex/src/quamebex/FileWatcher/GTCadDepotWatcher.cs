@@ -22,7 +22,7 @@ namespace quamebex.FileWatcher
         private readonly ConcurrentDictionary<string, GTEnvironmentWatcher> _watchers;
         private FileSystemWatcher _fileWatcher;
 
-        public Thread CadDepotWatcher { get; }
+        public Thread WatcherThread { get; }
 
         public ManualResetEvent CadDepotWaitEvent { get; } = new ManualResetEvent(false);
 
@@ -37,7 +37,7 @@ namespace quamebex.FileWatcher
 
             Logger.Info("Starting FileWatcher for {0}", cadDepot);
 
-            CadDepotWatcher = new(() =>
+            WatcherThread = new(() =>
             {
                 // Every existing environment folder gets a watcher before the depot watcher is
                 // created; folders created in between are not picked up until a later event.
@@ -66,7 +66,7 @@ namespace quamebex.FileWatcher
                 CleanUp();
             });
 
-            CadDepotWatcher.Start();
+            WatcherThread.Start();
         }
 
         public void Dispose()
@@ -87,7 +87,7 @@ namespace quamebex.FileWatcher
                 CadDepotWaitEvent.Set();
                 // Waits until the thread has created the file watcher and run CleanUp, so both
                 // are done before the file watcher and event are disposed below.
-                CadDepotWatcher.Join();
+                WatcherThread.Join();
             }
             catch
             {

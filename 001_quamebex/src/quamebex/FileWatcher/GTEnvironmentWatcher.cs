@@ -14,7 +14,7 @@ namespace quamebex.FileWatcher
         /// <summary>
         /// This thread is handling the filesystem events.
         /// </summary>
-        private readonly Thread _t;
+        private readonly Thread _thread;
 
         private GTFileEventHandler _fileEventHandler;
 
@@ -32,7 +32,7 @@ namespace quamebex.FileWatcher
                 return;
             }
 
-            _t = new Thread(() =>
+            _thread = new Thread(() =>
             {
                 Logger.Info("Starting watcher thread for {0}", dir);
 
@@ -45,7 +45,7 @@ namespace quamebex.FileWatcher
                 Logger.Info("Stopped watcher thread for {0}", dir);
             });
 
-            _t.Start();
+            _thread.Start();
         }
 
         public void Dispose()
@@ -66,7 +66,7 @@ namespace quamebex.FileWatcher
             {
                 ResetEvent.Set();
                 // Waits until the thread has created the handler, so it is always stopped.
-                _t.Join();
+                _thread.Join();
                 _fileEventHandler?.Stop();
             }
             catch

@@ -13,7 +13,7 @@ namespace quamebex.FileWatcher
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
         private readonly Thread _controllerThread;
-        private GTCadDepotWatcher _cadDepotEventHandler;
+        private GTCadDepotWatcher _cadDepotWatcher;
         private GTFileEventHandler _fileEventHandler;
 
         private readonly ManualResetEvent _waitingEvent = new ManualResetEvent(false);
@@ -26,7 +26,7 @@ namespace quamebex.FileWatcher
             {
                 Logger.Info("Search folder {0}", GTGlobals.CadDepot);
 
-                _cadDepotEventHandler = new (GTGlobals.CadDepot);
+                _cadDepotWatcher = new (GTGlobals.CadDepot);
                 _fileEventHandler = new (AppDomain.CurrentDomain.BaseDirectory);
 
                 _waitingEvent.WaitOne();
@@ -66,8 +66,8 @@ namespace quamebex.FileWatcher
                 _waitingEvent?.Set();
                 _controllerThread?.Join();
                 _fileEventHandler?.Stop();
-                _cadDepotEventHandler?.CadDepotWaitEvent.Set();
-                _cadDepotEventHandler?.CadDepotWatcher.Join(10);
+                _cadDepotWatcher?.CadDepotWaitEvent.Set();
+                _cadDepotWatcher?.WatcherThread.Join(10);
             }
             catch
             {

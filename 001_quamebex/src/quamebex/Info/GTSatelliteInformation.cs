@@ -78,7 +78,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
         EnvInfo = share.ShareSyncWorker.DestinationHandler.GetSyncEnvInfo(share["service.satellite.share"]);
     }
 
-    public void SendStatusAsync()
+    public void SendStatus()
     {
         Logger.Info("Send satellite status");
         GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("SendStatus", Name, this);

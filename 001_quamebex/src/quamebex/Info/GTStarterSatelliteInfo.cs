@@ -13,7 +13,7 @@ public class GTStarterSatelliteInfo : List<Dictionary<string, string>>
         }
 
         // The value 2 is only the starting capacity; the dictionary grows to hold all four keys.
-        Dictionary<string, string> archValue = new(2)
+        Dictionary<string, string> satellite = new(2)
         {
             { "name", info.Name },
             { "displayname", info.Name },
@@ -21,6 +21,6 @@ public class GTStarterSatelliteInfo : List<Dictionary<string, string>>
             { "type", info.ServiceType }
         };
 
-        Add(archValue);
+        Add(satellite);
     }
 }

@@ -64,11 +64,11 @@ namespace quamebex.Sync
         }
 
         public GTSyncer(string sourceFolder, string environment, IGTSyncWorker worker, CountdownEvent waitHandle,
-            string computerName, Action action = null)
+            string name, Action action = null)
         {
             _needsLicense = true;
             _syncWorker = worker;
-            _name = computerName ?? GTServiceConfig.ComputerName;
+            _name = name ?? GTServiceConfig.ComputerName;
             new Thread(() => DoWork(sourceFolder, environment, waitHandle, action)).Start();
         }
 

@@ -89,18 +89,18 @@ namespace quamebex.FileWatcher.Queue
             while (!Dequeue());
         }
 
-        protected void ReleaseThreadLock(int timeout)
+        protected void ReleaseThreadLock(int attempt)
         {
             // Up to 6000 retries that each sleep 10 ms, about one minute in all.
-            if (timeout >= 6000) // Timeout of 1 minute
+            if (attempt >= 6000) // Timeout of 1 minute
             {
                 return;
             }
 
             try
             {
-                // The timeout is never negative, so every attempt sleeps 10 ms first.
-                if (timeout >= 0)
+                // The attempt is never negative, so every attempt sleeps 10 ms first.
+                if (attempt >= 0)
                 {
                     Thread.Sleep(10);
                 }
@@ -113,7 +113,7 @@ namespace quamebex.FileWatcher.Queue
             }
             catch
             {
-                ReleaseThreadLock(timeout + 1);
+                ReleaseThreadLock(attempt + 1);
             }
         }
 

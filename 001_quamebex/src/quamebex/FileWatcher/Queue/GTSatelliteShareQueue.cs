@@ -19,7 +19,7 @@ namespace quamebex.FileWatcher.Queue
         #region Fields & Properties
 
         private readonly string _environment;
-        private readonly string _fileHandleString;
+        private readonly string _handlerName;
         private readonly string _name;
         private readonly IGTSyncWorker _worker;
 
@@ -35,7 +35,7 @@ namespace quamebex.FileWatcher.Queue
 
             _environment = _worker.DestinationHandler.Combine( share["service.satellite.share"], environmentName);
 
-            _fileHandleString = share["service.share.handler"];
+            _handlerName = share["service.share.handler"];
 
             SyncLockFile = _worker.DestinationHandler.Combine(_environment, GTSyncConsts.SyncLockFileName);
 
@@ -154,7 +154,7 @@ namespace quamebex.FileWatcher.Queue
 
         private void DeleteFalseShares()
         {
-            if (_fileHandleString != "file") { return; }
+            if (_handlerName != "file") { return; }
 
             var envPaths = new DirectoryInfo(GTGlobals.CadDepot).GetDirectories().Select(x => x.Name).ToList();
 

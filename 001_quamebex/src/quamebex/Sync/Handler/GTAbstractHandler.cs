@@ -88,9 +88,9 @@ namespace quamebex.Sync.Handler
             }
         }
 
-        public virtual string GenerateSourceFolderPath(string source, string sf)
+        public virtual string GenerateSourceFolderPath(string source, string environment)
         {
-            return Combine(source, sf);
+            return Combine(source, environment);
         }
 
         public virtual string GetEnvVersion(string env)

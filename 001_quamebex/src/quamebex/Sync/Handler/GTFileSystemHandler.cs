@@ -109,9 +109,9 @@ namespace quamebex.Sync.Handler
 			return File.Exists( path );
 		}
 
-		public override string GenerateSourceFolderPath( string source, string sf )
+		public override string GenerateSourceFolderPath( string source, string environment )
 		{
-			return Path.Combine( source, sf );
+			return Path.Combine( source, environment );
 		}
 
 		public override IEnumerable<string> GetEnvironmentNames( string source, string destination )

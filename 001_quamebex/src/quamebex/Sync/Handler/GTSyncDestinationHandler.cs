@@ -182,9 +182,9 @@ namespace quamebex.Sync.Handler
 			Logger.Debug( "Information from {0} generated.", root );
 		}
 
-		private static List<string> MakeFilesRelative( IEnumerable<GTFileInfo> directories, string rootPath )
+		private static List<string> MakeFilesRelative( IEnumerable<GTFileInfo> files, string rootPath )
 		{
-			return directories.Select( fi => fi.FullName.Substring( rootPath.Length ).TrimStart( '\\', '/' ) ).ToList();
+			return files.Select( fi => fi.FullName.Substring( rootPath.Length ).TrimStart( '\\', '/' ) ).ToList();
 		}
 
 		private bool SearchForDeletedFiles( IEnumerable<string> relativeSourceFiles )
@@ -251,12 +251,12 @@ namespace quamebex.Sync.Handler
 
 		private bool SearchForDeletedFolders( IEnumerable<string> sourceFolders )
 		{
-			bool hasChangedes = false;
+			bool hasChanges = false;
 			Logger.Info( "Searching for deleted folders in {0}", FolderPath );
 			IEnumerable<string> foldersToDelete = Directories.Except( sourceFolders ).ToList();
 			if ( !foldersToDelete.Any() )
 			{
-				return hasChangedes;
+				return hasChanges;
 			}
 
 			Logger.Info( "Found {0} deleted folder(s)", foldersToDelete.Count() );
@@ -265,7 +265,7 @@ namespace quamebex.Sync.Handler
 			{
 				Thread.Sleep( 1 );
 				// Every folder deleted here counts as a change, even if the delete later fails.
-				hasChangedes = true;
+				hasChanges = true;
 				try
 				{
 					Logger.Info( "Deleting folder {0}", folderPath );
@@ -274,7 +274,7 @@ namespace quamebex.Sync.Handler
 				catch { } // this folder may not be empty, therefore the delete will fail
 			}
 
-			return hasChangedes;
+			return hasChanges;
 		}
 	}
 }

@@ -33,9 +33,9 @@ namespace quamebex.Sync.Handler
 			return Handler.FileExists( path );
 		}
 
-		public string GenerateSourceFolderPath( string source, string sf )
+		public string GenerateSourceFolderPath( string source, string environment )
 		{
-			return Handler.GenerateSourceFolderPath( source, sf );
+			return Handler.GenerateSourceFolderPath( source, environment );
 		}
 
 		public IEnumerable<string> GetEnvironmentNames( string source, string destination )

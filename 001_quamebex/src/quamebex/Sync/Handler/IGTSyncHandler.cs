@@ -20,7 +20,7 @@ public interface IGTSyncReadHandler
     long CountFolders(string dirName);
     long DirSize(string dirName);
     bool FileExists(string path);
-    string GenerateSourceFolderPath(string source, string sf);
+    string GenerateSourceFolderPath(string source, string environment);
     IEnumerable<string> GetEnvironmentNames(string source, string destination);
     string GetEnvVersion(string env);
     Stream GetFileReader(string file);
@@ -74,7 +74,7 @@ public interface IGTSyncHandler
     bool DirExists(string path);
     long DirSize(string dirName);
     bool FileExists(string path);
-    string GenerateSourceFolderPath(string source, string sf);
+    string GenerateSourceFolderPath(string source, string environment);
     IEnumerable<string> GetEnvironmentNames(string source, string destination);
     string GetEnvVersion(string env);
     Stream GetFileReader(string file);
