@@ -13,6 +13,7 @@ using NLog;
 
 using Shared.Extensions;
 using Shared.Utils;
+using Shared.Connection;
 
 namespace gardenor_control_service;
 
@@ -374,7 +375,7 @@ public class GTStarterControlService : BackgroundService
 
                 // Non-main instances pass only the file name, not the local path, to the main
                 // connection.
-                GTGlobals.ConnectionHolder.MainConnection.DoInvoke("DeleteConf", fileName);
+                GTGlobals.ConnectionHolder.MainConnection.DoInvoke(GTConnectionConsts.DeleteConfMethod, fileName);
             }
             catch (Exception e)
             {

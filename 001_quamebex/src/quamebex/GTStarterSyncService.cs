@@ -18,6 +18,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using Shared.Connection;
 
 namespace quamebex
 {
@@ -445,7 +446,7 @@ namespace quamebex
             if (GTGlobals.ConnectionHolder == null || GTGlobals.ConnectionHolder.MainConnection == null)
                 return;
             GTGlobals.ConnectionHolder.MainConnection
-                .DoInvoke("SatStarted", GTServiceConfig.ComputerName, startSucceeded, errorMessage);
+                .DoInvoke(GTConnectionConsts.SatStartedMethod, GTServiceConfig.ComputerName, startSucceeded, errorMessage);
         }
 
         /// <summary>

@@ -1,4 +1,5 @@
 using System.Globalization;
+using Shared.Connection;
 
 namespace quamebex.Info;
 
@@ -99,7 +100,7 @@ public static class GTGlobalSyncInformation
 
         try
         {
-            GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("UpdateStatus", name, txt);
+            GTGlobals.ConnectionHolder.StatusConnection.DoInvoke(GTConnectionConsts.UpdateStatusMethod, name, txt);
         }
         catch (Exception e)
         {

@@ -3,6 +3,7 @@ using System.Management;
 using quamebex.Config;
 using Shared.Info;
 using Shared.Utils;
+using Shared.Connection;
 
 namespace quamebex.Info;
 
@@ -81,7 +82,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
     public void SendStatus()
     {
         Logger.Info("Send satellite status");
-        GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("SendStatus", Name, this);
+        GTGlobals.ConnectionHolder.StatusConnection.DoInvoke(GTConnectionConsts.SendStatusMethod, Name, this);
     }
 
     private static string GetEnvVersion(string env)

@@ -1,5 +1,6 @@
 using quamebex.Config;
 using Shared.Info;
+using Shared.Connection;
 
 namespace quamebex.Info;
 
@@ -14,7 +15,7 @@ public class GTShutdownInfo : GTShutdownInfoDto
     {
         try
         {
-            GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("SendShutdownInfo", GTServiceConfig.ComputerName, this);
+            GTGlobals.ConnectionHolder.StatusConnection.DoInvoke(GTConnectionConsts.SendShutdownInfoMethod, GTServiceConfig.ComputerName, this);
         }
         catch (Exception e)
         {

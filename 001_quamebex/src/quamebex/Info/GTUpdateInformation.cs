@@ -1,5 +1,6 @@
 using quamebex.Sync.Worker;
 using Shared.Info;
+using Shared.Connection;
 
 namespace quamebex.Info;
 
@@ -21,7 +22,7 @@ public class GTUpdateInformation : GTUpdateInformationDto
     public void SendStatus(IGTSyncWorker handler, string name)
     {
         GetSyncInformation(handler);
-        GTGlobals.ConnectionHolder.StatusConnection.DoInvoke("SendSyncStatus", name, this);
+        GTGlobals.ConnectionHolder.StatusConnection.DoInvoke(GTConnectionConsts.SendSyncStatusMethod, name, this);
     }
 
     private void CheckFileTime(string file)

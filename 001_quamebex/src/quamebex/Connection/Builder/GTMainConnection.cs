@@ -1,6 +1,7 @@
 using quamebex.Quartz;
 using Microsoft.AspNetCore.SignalR.Client;
 using Shared.Connection.Builder;
+using Shared.Connection;
 
 namespace quamebex.Connection.Builder
 {
@@ -8,12 +9,12 @@ namespace quamebex.Connection.Builder
     {
         #region Constructors
 
-        public GTMainConnection(bool isMain) : base("/main")
+        public GTMainConnection(bool isMain) : base(GTConnectionConsts.MainEndpoint)
         {
             if (!isMain) return;
 
-            Connection.On<string>("SyncSatShare", OnSyncSatShare);
-            Connection.On("SyncSharesNow", OnSyncSharesNow);
+            Connection.On<string>(GTConnectionConsts.SyncSatShareMethod, OnSyncSatShare);
+            Connection.On(GTConnectionConsts.SyncSharesNowMethod, OnSyncSharesNow);
         }
 
         #endregion

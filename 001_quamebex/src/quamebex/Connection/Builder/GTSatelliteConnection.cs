@@ -2,6 +2,7 @@ using quamebex.Config;
 using Microsoft.AspNetCore.SignalR.Client;
 using Shared.Connection.Builder;
 using System;
+using Shared.Connection;
 
 namespace quamebex.Connection.Builder
 {
@@ -9,12 +10,12 @@ namespace quamebex.Connection.Builder
     {
         #region Constructors
 
-        public GTSatelliteConnection(bool isMain) : base("/satellite")
+        public GTSatelliteConnection(bool isMain) : base(GTConnectionConsts.SatelliteEndpoint)
         {
             if (isMain) return;
 
-            Connection.On<string>("SyncSat", OnSyncSat);
-            Connection.On("SyncNow", OnSyncNow);
+            Connection.On<string>(GTConnectionConsts.SyncSatMethod, OnSyncSat);
+            Connection.On(GTConnectionConsts.SyncNowMethod, OnSyncNow);
         }
 
         #endregion

@@ -9,6 +9,7 @@ using Shared.Info;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Shared.Connection;
 using Formatting = Newtonsoft.Json.Formatting;
 
 namespace quamebex.Connection.Builder
@@ -24,15 +25,15 @@ namespace quamebex.Connection.Builder
 
         #region Constructors
 
-        public GTStatusConnection(bool isMain) : base("/status", GTServiceConfig.BaseUrl,
+        public GTStatusConnection(bool isMain) : base(GTConnectionConsts.StatusEndpoint, GTServiceConfig.BaseUrl,
             GTSecurityConsts.SignalRApiKey)
         {
             if (!isMain) return;
 
-            Connection.On<string, GTSatelliteInformationDto>("SendStatus", OnSendStatus);
-            Connection.On<string, GTShutdownInfoDto>("SendShutdownInfo", OnSendShutdownInfo);
-            Connection.On<string, string>("UpdateStatus", OnUpdateStatus);
-            Connection.On<string, GTUpdateInformationDto>("SendSyncStatus", OnSendSyncStatus);
+            Connection.On<string, GTSatelliteInformationDto>(GTConnectionConsts.SendStatusMethod, OnSendStatus);
+            Connection.On<string, GTShutdownInfoDto>(GTConnectionConsts.SendShutdownInfoMethod, OnSendShutdownInfo);
+            Connection.On<string, string>(GTConnectionConsts.UpdateStatusMethod, OnUpdateStatus);
+            Connection.On<string, GTUpdateInformationDto>(GTConnectionConsts.SendSyncStatusMethod, OnSendSyncStatus);
         }
 
         #endregion

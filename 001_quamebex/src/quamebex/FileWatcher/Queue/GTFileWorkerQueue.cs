@@ -8,6 +8,7 @@ using quamebex.Config;
 using quamebex.Enums;
 using Shared.Extensions;
 using Shared.Utils;
+using Shared.Connection;
 
 namespace quamebex.FileWatcher.Queue
 {
@@ -120,8 +121,8 @@ namespace quamebex.FileWatcher.Queue
                 if (doSync)
                 {
                     Logger.Info("Send sync now to satellites and shares");
-                    GTGlobals.ConnectionHolder.SatelliteConnection.DoInvoke("SyncNow");
-                    GTGlobals.ConnectionHolder.MainConnection.DoInvoke("SyncSharesNow");
+                    GTGlobals.ConnectionHolder.SatelliteConnection.DoInvoke(GTConnectionConsts.SyncNowMethod);
+                    GTGlobals.ConnectionHolder.MainConnection.DoInvoke(GTConnectionConsts.SyncSharesNowMethod);
                 }
             }
             catch (Exception ex)
