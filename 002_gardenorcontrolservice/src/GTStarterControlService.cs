@@ -279,7 +279,7 @@ public class GTStarterControlService : BackgroundService
     private static void CheckFirewallSetting()
     {
         // Runs only when the value is exactly "1".
-        if (GTGlobals.Config["service.add.firewall"] != "1")
+        if (GTGlobals.Config[GTServiceConfig.ServiceAddFirewall] != "1")
         {
             return;
         }
@@ -294,7 +294,7 @@ public class GTStarterControlService : BackgroundService
         processDelete.Start();
         processDelete.WaitForExit();
 
-        var port = GTGlobals.Config["service.rest.port"];
+        var port = GTGlobals.Config[GTServiceConfig.ServiceRestPort];
         // An invalid port leaves the old rule deleted and no new rule added. The port is checked
         // to be in 1..65535 before it goes into the netsh arguments.
         if (!int.TryParse(port, out var portNumber) || portNumber is < 1 or > 65535)
@@ -475,7 +475,7 @@ public class GTStarterControlService : BackgroundService
         Logger.Info(HeaderFormat, buildLine, new string(' ', 66 - buildLine.Length));
         Logger.Info("*{0}*", new string(' ', 66));
 
-        var mode = $"Mode: {GTGlobals.Config["service.type"]} ";
+        var mode = $"Mode: {GTGlobals.Config[GTServiceConfig.ServiceType]} ";
         var line3 = "* " + new string(' ', ((64 - mode.Length) / 2)) + mode + new string(' ', ((64 - mode.Length) / 2));
         Logger.Info(HeaderFormat, line3, new string(' ', 66 - line3.Length));
         Logger.Info("*{0}*", new string(' ', 66));

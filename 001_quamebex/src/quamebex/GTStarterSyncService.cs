@@ -206,25 +206,25 @@ namespace quamebex
                 return;
             GTGlobals.SatelliteShares.Add(share);
             DeleteFalseSharesAsync(share, allEnvironments).ContinueWith(task => Logger.Error(
-                "Could not delete false shares of {0}. \nError: {1}", share["service.satellite.share"], task.Exception),
+                "Could not delete false shares of {0}. \nError: {1}", share[GTShareConfig.ServiceSatShare], task.Exception),
                 TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private static bool CheckSatSharePath(GTShareConfig share)
         {
             //create share path if it doesnt exist
-            if (share.ShareSyncWorker.DestinationHandler.DirExists(share["service.satellite.share"]))
+            if (share.ShareSyncWorker.DestinationHandler.DirExists(share[GTShareConfig.ServiceSatShare]))
                 return true;
 
             try
             {
-                share.ShareSyncWorker.DestinationHandler.CreateDirectory(share["service.satellite.share"]);
+                share.ShareSyncWorker.DestinationHandler.CreateDirectory(share[GTShareConfig.ServiceSatShare]);
                 return true;
             }
             catch (Exception e)
             {
                 Logger.Error("Share directory {0} does not exist and could not be created. \nError: {1}",
-                    share["service.satellite.share"], e);
+                    share[GTShareConfig.ServiceSatShare], e);
                 return false;
             }
         }
@@ -239,24 +239,24 @@ namespace quamebex
             await Task.Run(() =>
             {
                 ////delete falsely shared environments
-                var shareEnvs = share.ShareSyncWorker.DestinationHandler.GetShareEnvs(share["service.satellite.share"]);
+                var shareEnvs = share.ShareSyncWorker.DestinationHandler.GetShareEnvs(share[GTShareConfig.ServiceSatShare]);
 
                 var envsToDelete = shareEnvs.Except(allEnvironments).ToList();
                 //delete not whitelisted environments
-                var whitelistEnvs = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
+                var whitelistEnvs = share[GTShareConfig.ServiceEnvWhiteList].Split(',', StringSplitOptions.TrimEntries);
                 // Split on an empty string yields one empty entry, so the check uses the raw
                 // setting rather than the split result.
-                if (!share["service.environment.whitelist"].IsEmpty())
+                if (!share[GTShareConfig.ServiceEnvWhiteList].IsEmpty())
                     envsToDelete.AddRange(allEnvironments.Except(whitelistEnvs));
 
                 // Only folders that still exist are deleted, so listing an environment under both
                 // rules does no harm.
                 foreach (var del in envsToDelete.Where(del =>
                              share.ShareSyncWorker.DestinationHandler.DirExists(
-                                 share.ShareSyncWorker.DestinationHandler.Combine(share["service.satellite.share"],
+                                 share.ShareSyncWorker.DestinationHandler.Combine(share[GTShareConfig.ServiceSatShare],
                                      del))))
                     share.ShareSyncWorker.DestinationHandler.DeleteFolder(
-                        share.ShareSyncWorker.DestinationHandler.Combine(share["service.satellite.share"], del), true);
+                        share.ShareSyncWorker.DestinationHandler.Combine(share[GTShareConfig.ServiceSatShare], del), true);
             });
         }
 
@@ -373,7 +373,7 @@ namespace quamebex
             Logger.Info(HeaderFormat, sServiceVersion, new string(' ', 66 - sServiceVersion.Length));
 
             Logger.Info("*{0}*", new string(' ', 66));
-            var strMode = "Mode: " + GTGlobals.Config["service.type"] + " ";
+            var strMode = "Mode: " + GTGlobals.Config[GTServiceConfig.ServiceType] + " ";
             var sMode = "* " + new string(' ', (64 - strMode.Length) / 2) + strMode +
                         new string(' ', (64 - strMode.Length) / 2);
             Logger.Info(HeaderFormat, sMode, new string(' ', 66 - sMode.Length));
@@ -408,7 +408,7 @@ namespace quamebex
             {
                 GTGlobals.LicenseManager.CheckOutLicense();
                 var gtShareConfig = new GTShareConfig(shareConfigFile);
-                if (!gtShareConfig["service.satellite.share"].IsEmpty())
+                if (!gtShareConfig[GTShareConfig.ServiceSatShare].IsEmpty())
                 {
                     AddShare(gtShareConfig, allEnvironments);
                 }
@@ -427,13 +427,13 @@ namespace quamebex
 
             foreach (var share in GTGlobals.SatelliteShares)
             {
-                Logger.Info("Found satellite share {0}, path: {1}, handled via {2}", share["service.share.name"],
-                    share["service.satellite.share"], share["service.share.handler"]);
+                Logger.Info("Found satellite share {0}, path: {1}, handled via {2}", share[GTShareConfig.ServiceShareName],
+                    share[GTShareConfig.ServiceSatShare], share[GTShareConfig.ServiceSyncHandler]);
 
                 SendSatelliteStatus(share);
-                if (!share["service.environment.whitelist"].IsEmpty())
+                if (!share[GTShareConfig.ServiceEnvWhiteList].IsEmpty())
                     Logger.Info("Following Environments will be shared: {0}",
-                        share["service.environment.whitelist"]);
+                        share[GTShareConfig.ServiceEnvWhiteList]);
             }
         }
 

@@ -66,7 +66,7 @@ public class GTServiceConfig : GTAbstractConfig
     /// The main file is read here and again by TryReadConfigFile; the base constructor gets the
     /// same path, presumably for SetDefaults.
     /// </summary>
-    public GTServiceConfig() : base(Path.GetFullPath("conf/gt_service_main.cfg"))
+    public GTServiceConfig() : base(Path.GetFullPath(CfgFile))
     {
         string mainCfg = Path.GetFullPath(CfgFile);
 

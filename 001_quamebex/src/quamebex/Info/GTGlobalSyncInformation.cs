@@ -1,5 +1,6 @@
 using System.Globalization;
 using Shared.Connection;
+using quamebex.Config;
 
 namespace quamebex.Info;
 
@@ -93,7 +94,7 @@ public static class GTGlobalSyncInformation
     private static void SendStatus(string txt, string name)
     {
         // The http handler has no hub connection, so status updates are dropped there.
-        if (GTGlobals.Config["service.sync.handler"].Equals("http"))
+        if (GTGlobals.Config[GTServiceConfig.ServiceSyncHandler].Equals(GTServiceConfig.HttpSync))
         {
             return;
         }

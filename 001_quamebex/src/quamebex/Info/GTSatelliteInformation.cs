@@ -48,7 +48,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
 
         // Any service.type other than "main", compared case-insensitively, is reported as an
         // active satellite.
-        ServiceType = string.Equals(Configuration["service.type"], "main", StringComparison.OrdinalIgnoreCase) ? "Main" : "Active satellite";
+        ServiceType = string.Equals(Configuration[GTServiceConfig.ServiceType], GTServiceConfig.Main, StringComparison.OrdinalIgnoreCase) ? "Main" : "Active satellite";
         NetShareName = GetNetShare();
         NetSharePath = GTGlobals.CadDepot;
     }
@@ -63,20 +63,20 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
         LastShutdown = string.Empty;
         ShutdownReason = string.Empty;
         LastSyncTime = string.Empty;
-        Name = share["service.share.name"];
+        Name = share[GTShareConfig.ServiceShareName];
 
-        NetShareName = share["service.share.name"];
-        NetSharePath = share["service.satellite.share"];
+        NetShareName = share[GTShareConfig.ServiceShareName];
+        NetSharePath = share[GTShareConfig.ServiceSatShare];
         Configuration = new GTServiceConfig();
         InitConfig();
         // Overrides the copied service type so a passive share is not reported with the host's own
         // type.
-        Configuration["service.type"] = "share";
-        Configuration["service.share.handler"] = share["service.share.handler"];
-        Configuration["service.environment.whitelist"] = share["service.environment.whitelist"];
+        Configuration[GTServiceConfig.ServiceType] = "share";
+        Configuration[GTShareConfig.ServiceSyncHandler] = share[GTShareConfig.ServiceSyncHandler];
+        Configuration[GTServiceConfig.ServiceEnvWhiteList] = share[GTShareConfig.ServiceEnvWhiteList];
 
         ServiceType = "Passive satellite";
-        EnvInfo = share.ShareSyncWorker.DestinationHandler.GetSyncEnvInfo(share["service.satellite.share"]);
+        EnvInfo = share.ShareSyncWorker.DestinationHandler.GetSyncEnvInfo(share[GTShareConfig.ServiceSatShare]);
     }
 
     public void SendStatus()

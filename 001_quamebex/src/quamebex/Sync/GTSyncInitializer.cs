@@ -4,6 +4,7 @@ using NLog;
 using Quartz;
 using System;
 using System.Threading;
+using quamebex.Config;
 
 namespace quamebex.Sync
 {
@@ -36,7 +37,7 @@ namespace quamebex.Sync
                 var triggerBuilder = TriggerBuilder.Create()
                     .WithIdentity(new TriggerKey("Main", "Syncer"));
 
-                if (GTGlobals.Config.TryGetValue("service.sync.time", out var syncTime) &&
+                if (GTGlobals.Config.TryGetValue(GTServiceConfig.ServiceSyncTime, out var syncTime) &&
                     !syncTime.IsEmpty())
                 {
                     // "HH" or "HH:mm" in UTC. For example "2:30" becomes cron "0 30 2 * * ?",
@@ -55,7 +56,7 @@ namespace quamebex.Sync
                 {
                     // Falls back to every 60 minutes when no daily time is set; a non-numeric
                     // interval throws.
-                    var interval = GTGlobals.Config.TryGetValue("service.sync.interval", out var intervalStr)
+                    var interval = GTGlobals.Config.TryGetValue(GTServiceConfig.ServiceSyncInterval, out var intervalStr)
                         ? int.Parse(intervalStr)
                         : 60;
                     Trigger = triggerBuilder

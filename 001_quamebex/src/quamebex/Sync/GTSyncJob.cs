@@ -11,6 +11,7 @@ using NLog;
 using Quartz;
 using Shared.Extensions;
 using Shared.Utils;
+using quamebex.Config;
 
 namespace quamebex.Sync
 {
@@ -58,7 +59,7 @@ namespace quamebex.Sync
 
                 // A missing source setting is logged by the catch below and ends this run before
                 // any directory is touched.
-                if (!GTGlobals.Config.TryGetValue("service.sync.source", out var source))
+                if (!GTGlobals.Config.TryGetValue(GTServiceConfig.ServiceSyncSource, out var source))
                 {
                     throw new ArgumentException("service.sync.source must be filled");
                 }
@@ -91,9 +92,9 @@ namespace quamebex.Sync
 
                 // With a non-empty whitelist, offered environments not on it are deleted too.
                 // Entries are split on commas and trimmed, so "a, b" matches "b".
-                if (!GTGlobals.Config["service.environment.whitelist"].IsEmpty())
+                if (!GTGlobals.Config[GTServiceConfig.ServiceEnvWhiteList].IsEmpty())
                 {
-                    var whitelist = GTGlobals.Config["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
+                    var whitelist = GTGlobals.Config[GTServiceConfig.ServiceEnvWhiteList].Split(',', StringSplitOptions.TrimEntries);
                     toDelete.AddRange(environmentNames.Except(whitelist, StringComparer.OrdinalIgnoreCase));
                 }
 
@@ -166,18 +167,18 @@ namespace quamebex.Sync
         /// </summary>
         private static IGTSyncWorker CreateHandler()
         {
-            var handlerName = GTGlobals.Config.TryGetValue("service.sync.handler", out var handlerValue)
+            var handlerName = GTGlobals.Config.TryGetValue(GTServiceConfig.ServiceSyncHandler, out var handlerValue)
                 ? handlerValue
                 : string.Empty;
 
-            if (handlerName.Equals("file", StringComparison.OrdinalIgnoreCase))
+            if (handlerName.Equals(GTServiceConfig.FileSync, StringComparison.OrdinalIgnoreCase))
             {
                 // Type arguments are source then destination. Both "file" and "http" write through
                 // the file system handler.
                 return new GTSyncWorker<Handler.GTFileSystemHandler, Handler.GTFileSystemHandler>();
             }
 
-            if (handlerName.Equals("http", StringComparison.OrdinalIgnoreCase))
+            if (handlerName.Equals(GTServiceConfig.HttpSync, StringComparison.OrdinalIgnoreCase))
             {
                 return new GTSyncWorker<Handler.GTHttpHandler, Handler.GTFileSystemHandler>();
             }

@@ -4,6 +4,7 @@ using Shared.Extensions;
 using NLog;
 using System;
 using System.Threading;
+using quamebex.Config;
 
 
 namespace quamebex.Update
@@ -34,14 +35,14 @@ namespace quamebex.Update
         internal static void CheckForUpdate(IGTSyncWorker worker)
         {
             UpdateIsRunning = false;
-            if (GTGlobals.Config["service.update.source"].IsEmpty())
+            if (GTGlobals.Config[GTServiceConfig.ServiceUpdateSource].IsEmpty())
                 return;
             // Count 1 matches the single Signal in GTSyncer, also when the folder is already
             // syncing and it returns early.
             var waitHandle = new CountdownEvent(1);
             Action action = UpdateService;
             // ReSharper disable once ObjectCreationAsStatement
-            new GTSyncer(GTGlobals.Config["service.update.source"], AppDomain.CurrentDomain.BaseDirectory,
+            new GTSyncer(GTGlobals.Config[GTServiceConfig.ServiceUpdateSource], AppDomain.CurrentDomain.BaseDirectory,
                 worker, waitHandle, action, false, true);
             waitHandle.Wait();
         }

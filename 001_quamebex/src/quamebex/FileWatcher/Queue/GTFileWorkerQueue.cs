@@ -67,7 +67,7 @@ namespace quamebex.FileWatcher.Queue
 
         protected override bool Dequeue()
         {
-            var pushWhiteList = GTGlobals.Config == null ? "none" : GTGlobals.Config["service.push.whitelist"];
+            var pushWhiteList = GTGlobals.Config == null ? "none" : GTGlobals.Config[GTServiceConfig.PushWhiteList];
             // An empty whitelist means every drain triggers a sync.
             var doSync = pushWhiteList.IsEmpty();
             var pushList = GetPushList(pushWhiteList);
@@ -183,11 +183,11 @@ namespace quamebex.FileWatcher.Queue
 
         private bool CheckShare(GTShareConfig share)
         {
-            var doEnv = share["service.environment.whitelist"].IsEmpty();
+            var doEnv = share[GTShareConfig.ServiceEnvWhiteList].IsEmpty();
 
-            if (!share["service.environment.whitelist"].IsEmpty())
+            if (!share[GTShareConfig.ServiceEnvWhiteList].IsEmpty())
             {
-                var whitelist = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
+                var whitelist = share[GTShareConfig.ServiceEnvWhiteList].Split(',', StringSplitOptions.TrimEntries);
 
                 // The environment is the folder name of the root, compared without case against
                 // each whitelist entry.
@@ -196,7 +196,7 @@ namespace quamebex.FileWatcher.Queue
             }
 
             // Non-short-circuit &; both sides are always evaluated.
-            return !SatShareQueue.ContainsKey(share["service.share.name"]) & doEnv;
+            return !SatShareQueue.ContainsKey(share[GTShareConfig.ServiceShareName]) & doEnv;
         }
 
         private void DequeueEvent(GTFileEvent fileEvent)
@@ -372,9 +372,9 @@ namespace quamebex.FileWatcher.Queue
             {
                 foreach (var share in GTGlobals.SatelliteShares.Where(CheckShare))
                 {
-                    Logger.Debug("service.satellite.share: {0}, Root dir: {1}, Handler: {2}, DirObjs.Name: {3}", share["service.satellite.share"], _rootDir, share["service.share.handler"], DirObjs.Name);
+                    Logger.Debug("service.satellite.share: {0}, Root dir: {1}, Handler: {2}, DirObjs.Name: {3}", share[GTShareConfig.ServiceSatShare], _rootDir, share[GTShareConfig.ServiceSyncHandler], DirObjs.Name);
 
-                    SatShareQueue[share["service.share.name"]] = 
+                    SatShareQueue[share[GTShareConfig.ServiceShareName]] = 
                         new(share, Path.GetFileName(dir), DirObjs);
                 }
             });

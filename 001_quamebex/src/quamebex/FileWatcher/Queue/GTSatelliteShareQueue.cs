@@ -29,20 +29,20 @@ namespace quamebex.FileWatcher.Queue
 
         public GTSatelliteShareQueue(GTShareConfig share, string environmentName, GTMetaData mainDirObjs)
         {
-            _name = share["service.share.name"];
+            _name = share[GTShareConfig.ServiceShareName];
             _worker = share.GetShareWorker();
             DirObjs = mainDirObjs;
 
-            _environment = _worker.DestinationHandler.Combine( share["service.satellite.share"], environmentName);
+            _environment = _worker.DestinationHandler.Combine( share[GTShareConfig.ServiceSatShare], environmentName);
 
-            _handlerName = share["service.share.handler"];
+            _handlerName = share[GTShareConfig.ServiceSyncHandler];
 
             SyncLockFile = _worker.DestinationHandler.Combine(_environment, GTSyncConsts.SyncLockFileName);
 
             Logger.Info("Starting sharequeue {0}", _environment);
 
             DoSyncEnv();
-            var job = new JobKey(share["service.share.name"], "SatShare");
+            var job = new JobKey(share[GTShareConfig.ServiceShareName], GTQuartzScheduler.SatShare);
 
             var jobDetails = JobBuilder.Create<GTSatelliteSyncJob>()
                 .WithIdentity(job)
@@ -51,13 +51,13 @@ namespace quamebex.FileWatcher.Queue
             jobDetails.JobDataMap["shareQueue"] = this;
 
             var trigger = TriggerBuilder.Create()
-                .WithIdentity(new TriggerKey(share["service.share.name"], "SatShare"));
+                .WithIdentity(new TriggerKey(share[GTShareConfig.ServiceShareName], GTQuartzScheduler.SatShare));
 
             ITrigger jobTrigger;
 
             // Prefer a specific daily time if configured: "HH" or "HH:mm" (UTC)
             string syncTime;
-            if (GTGlobals.Config.TryGetValue("share.sync.time", out syncTime) && !syncTime.IsEmpty())
+            if (GTGlobals.Config.TryGetValue(GTServiceConfig.ShareSyncTime, out syncTime) && !syncTime.IsEmpty())
             {
                 var timeParts = syncTime.Trim().Split(':');
                 int hh = int.Parse(timeParts[0]);
@@ -72,7 +72,7 @@ namespace quamebex.FileWatcher.Queue
             else
             {
                 // Fallback: repeating interval in minutes
-                int intervalMinutes = GTGlobals.Config.TryGetValue("share.sync.interval", out var intervalStr)
+                int intervalMinutes = GTGlobals.Config.TryGetValue(GTServiceConfig.ShareSyncInterval, out var intervalStr)
                     ? int.Parse(intervalStr)
                     : 480;
 
@@ -154,7 +154,7 @@ namespace quamebex.FileWatcher.Queue
 
         private void DeleteFalseShares()
         {
-            if (_handlerName != "file") { return; }
+            if (_handlerName != GTShareConfig.FileSync) { return; }
 
             var envPaths = new DirectoryInfo(GTGlobals.CadDepot).GetDirectories().Select(x => x.Name).ToList();
 
@@ -162,22 +162,22 @@ namespace quamebex.FileWatcher.Queue
             {
                 // Each share is listed and cleaned through its own destination handler.
                 var handler = share.ShareSyncWorker.DestinationHandler;
-                var destEnvPaths = handler.GetShareEnvs(share["service.satellite.share"]);
+                var destEnvPaths = handler.GetShareEnvs(share[GTShareConfig.ServiceSatShare]);
 
                 var absentEnvPaths = destEnvPaths.Except(envPaths).ToList();
 
                 // Take care of potential environment whitelist
-                var whiteEnv = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
-                if (!share["service.environment.whitelist"].IsEmpty())
+                var whiteEnv = share[GTShareConfig.ServiceEnvWhiteList].Split(',', StringSplitOptions.TrimEntries);
+                if (!share[GTShareConfig.ServiceEnvWhiteList].IsEmpty())
                 {
                     absentEnvPaths.AddRange(envPaths.Except(whiteEnv));
                 }
 
                 foreach (var del in absentEnvPaths.Where(del => handler.DirExists(
-                             handler.Combine( share["service.satellite.share"], del))))
+                             handler.Combine( share[GTShareConfig.ServiceSatShare], del))))
                 {
                     handler.DeleteFolder(
-                        handler.Combine( share["service.satellite.share"], del), true);
+                        handler.Combine( share[GTShareConfig.ServiceSatShare], del), true);
                 }
             }
         }
