@@ -1,13 +1,14 @@
 using quamebex;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Shared.Const;
 
 public class Program
 {
     private static void Main(string[] args)
     {
         IHost host = Host.CreateDefaultBuilder(args)
-            .UseWindowsService(options => { options.ServiceName = "GENIUS TOOLS Starter Sync Service"; })
+            .UseWindowsService(options => { options.ServiceName = GTAppConsts.SyncServiceName; })
             .ConfigureServices(services => { services.AddHostedService<GTStarterSyncService>(); })
             .Build();
         // Blocks until the host shuts down; when run as a Windows service the service name set

@@ -14,6 +14,7 @@ using NLog;
 using Shared.Extensions;
 using Shared.Utils;
 using Shared.Connection;
+using Shared.Const;
 
 namespace gardenor_control_service;
 
@@ -214,9 +215,8 @@ public class GTStarterControlService : BackgroundService
 
     private void ApplyUpdates()
     {
-        // The lookup uses the same service name as BuildManagedComponents. If either name changes
-        // alone, ApplyUpdates finds nothing and never applies an update.
-        var sync = _managedComponents?.FirstOrDefault(x => x.Name == "GENIUS TOOLS Starter Sync Service");
+        // The lookup uses the same service name as BuildManagedComponents.
+        var sync = _managedComponents?.FirstOrDefault(x => x.Name == GTAppConsts.SyncServiceName);
         if (sync is null)
         {
             return;
@@ -240,14 +240,14 @@ public class GTStarterControlService : BackgroundService
 
     private List<IGTManagedComponent> BuildManagedComponents()
     {
-        if (IsServiceRegistered("GENIUS TOOLS Starter Sync Service"))
+        if (IsServiceRegistered(GTAppConsts.SyncServiceName))
         {
             var components = new List<IGTManagedComponent>(1)
             {
                 new GTServiceComponent(
-                    "GENIUS TOOLS Starter Sync Service",
-                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "quamebex.exe"),
-                    "quamebex_update.exe")
+                    GTAppConsts.SyncServiceName,
+                    Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GTAppConsts.SyncServiceExe),
+                    GTAppConsts.SyncServiceUpdateExe)
             };
 
             return components;
@@ -255,7 +255,7 @@ public class GTStarterControlService : BackgroundService
 
         // An unregistered sync service hands control to the updater and stops the host. The empty
         // list gives the loop nothing to monitor, and ApplyUpdates returns early.
-        Logger.Error("Service '{0}' is not registered.", "GENIUS TOOLS Starter Sync Service");
+        Logger.Error("Service '{0}' is not registered.", GTAppConsts.SyncServiceName);
         RestartControlService();
         return [];
     }
@@ -461,12 +461,12 @@ public class GTStarterControlService : BackgroundService
         Logger.Info("*{0}*", new string('*', 66));
         Logger.Info("*{0}*", new string(' ', 66));
         Logger.Info("*{0}*", new string(' ', 66));
-        var title = "GENIUS TOOLS Starter Control Service";
+        var title = GTAppConsts.ControlServiceName;
         var line1 = "* " + new string(' ', ((64 - title.Length) / 2)) + title + new string(' ', ((64 - title.Length) / 2));
         Logger.Info(HeaderFormat, line1, new string(' ', 66 - line1.Length));
 
         var version = $"Version: {typeof(GTStarterControlService).Assembly.GetName().Version}";
-        var fileVersionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "gardenor_control_service.exe"));
+        var fileVersionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GTAppConsts.ControlServiceExe));
 
         var build = $"Build: {fileVersionInfo.FileVersion}";
         var line2 = "* " + new string(' ', ((64 - version.Length) / 2)) + version + new string(' ', ((64 - version.Length) / 2));

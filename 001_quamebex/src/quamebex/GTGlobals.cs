@@ -1,6 +1,7 @@
 using quamebex.Config;
 using quamebex.Connection;
 using quamebex.Lics;
+using Shared.Const;
 using Shared.Logging;
 
 namespace quamebex;
@@ -17,7 +18,7 @@ public static class GTGlobals
     /// <summary>
     /// Created eagerly so logging can be configured before any other global is set.
     /// </summary>
-    public static GTLogConfiguration LogConfiguration { get; } = new("gardenor-sync-service.log");
+    public static GTLogConfiguration LogConfiguration { get; } = new(GTAppConsts.SyncServiceLog);
     public static List<string> EnvironmentsAtSync { get; set; } = [];
     // ReSharper disable once InconsistentNaming
     public static GTLicenseManager LicenseManager { get; set; }

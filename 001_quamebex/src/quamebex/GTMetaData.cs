@@ -1,3 +1,4 @@
+using quamebex.Const;
 using quamebex.Enums;
 using Newtonsoft.Json;
 using NLog;
@@ -101,7 +102,7 @@ public class GTMetaData
             // Skips snapshot files, sync locks, the services' own log files, restart markers,
             // temporary and lock files, and files in results folders under gardenor-service-latest. The
             // log checks drop a file only when both the name part and .log match.
-            var files = Directory.GetFiles(path).Where(file => File.Exists(file) && !file.Contains("gardenor_filetree_structure", StringComparison.OrdinalIgnoreCase) && !file.Contains(".syncLock", StringComparison.OrdinalIgnoreCase))
+            var files = Directory.GetFiles(path).Where(file => File.Exists(file) && !file.Contains(GTSyncConsts.FileTreeStructure, StringComparison.OrdinalIgnoreCase) && !file.Contains(GTSyncConsts.SyncLockFileName, StringComparison.OrdinalIgnoreCase))
                 .Where(file => !file.Contains("gardenor-service.", StringComparison.OrdinalIgnoreCase) || !file.EndsWith(".log", StringComparison.OrdinalIgnoreCase))
                 .Where(file => !file.Contains("gardenor-sync-service.", StringComparison.OrdinalIgnoreCase) || !file.EndsWith(".log", StringComparison.OrdinalIgnoreCase))
                 .Where(file => !file.Contains("gardenor-control-service.", StringComparison.OrdinalIgnoreCase) || !file.EndsWith(".log", StringComparison.OrdinalIgnoreCase))
@@ -111,7 +112,7 @@ public class GTMetaData
                 .Where(file => !file.EndsWith(".lock", StringComparison.OrdinalIgnoreCase))
                 .Where(file => !file.EndsWith("~tmp", StringComparison.OrdinalIgnoreCase))
                 .Select(file => new { file, Parent = Path.GetDirectoryName(file)?.TrimEnd('\\') ?? string.Empty })
-                .Where(d =>!d.Parent.EndsWith("results", StringComparison.OrdinalIgnoreCase) || !d.Parent.Contains("gardenor-service-latest", StringComparison.OrdinalIgnoreCase))
+                .Where(d =>!d.Parent.EndsWith("results", StringComparison.OrdinalIgnoreCase) || !d.Parent.Contains(GTSyncConsts.ServiceLatestDir, StringComparison.OrdinalIgnoreCase))
                 .Select(d => d.file);
             
             foreach (var file in files)
@@ -143,6 +144,6 @@ public class GTMetaData
     private static bool ExcludedServiceFolders(string sub)
     {
         // Both parts may occur anywhere in the path, not only in the last segment.
-        return sub.Contains("gardenor-service-latest", StringComparison.OrdinalIgnoreCase) && sub.Contains("results", StringComparison.OrdinalIgnoreCase);
+        return sub.Contains(GTSyncConsts.ServiceLatestDir, StringComparison.OrdinalIgnoreCase) && sub.Contains("results", StringComparison.OrdinalIgnoreCase);
     }
 }

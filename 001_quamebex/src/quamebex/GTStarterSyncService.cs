@@ -19,6 +19,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Connection;
+using Shared.Const;
 
 namespace quamebex
 {
@@ -353,7 +354,7 @@ namespace quamebex
             Logger.Info("*{0}*", new string(' ', 66));
             Logger.Info("*{0}*", new string(' ', 66));
 
-            var strName = "GENIUS TOOLS Starter Sync Service";
+            var strName = GTAppConsts.SyncServiceName;
             var sName = "* " + new string(' ', (64 - strName.Length) / 2) + strName +
                         new string(' ', (64 - strName.Length) / 2);
             // The trailing filler covers the odd leftover from integer halving. A text longer than
@@ -363,7 +364,7 @@ namespace quamebex
             var strMainVersion = $"Version: {typeof(GTStarterSyncService).Assembly.GetName().Version}";
             var syncServiceExe =
                 FileVersionInfo.GetVersionInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                    "quamebex.exe"));
+                    GTAppConsts.SyncServiceExe));
             var strServiceVersion = "Build: " + syncServiceExe.FileVersion;
             var sMainVersion = "* " + new string(' ', (64 - strMainVersion.Length) / 2) + strMainVersion +
                                new string(' ', (64 - strMainVersion.Length) / 2);

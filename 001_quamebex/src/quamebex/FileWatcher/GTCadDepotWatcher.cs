@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Shared.Utils;
+using quamebex.Const;
 
 namespace quamebex.FileWatcher
 {
@@ -182,7 +183,7 @@ namespace quamebex.FileWatcher
                 .Select(d => new DirectoryInfo(d).Name)
                 .ToList();
 
-            GTFileUtil.WriteStructureZip(_cadDepot, "gardenor_caddepot_structure", subDirs);
+            GTFileUtil.WriteStructureZip(_cadDepot, GTSyncConsts.CadDepotStructure, subDirs);
         }
     }
 }

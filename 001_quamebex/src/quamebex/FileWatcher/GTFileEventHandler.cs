@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Threading;
+using quamebex.Const;
 using quamebex.FileWatcher.Queue;
+using Shared.Const;
 using Shared.Utils;
 
 namespace quamebex.FileWatcher
@@ -24,7 +26,7 @@ namespace quamebex.FileWatcher
         {
             // A trailing separator is trimmed so "...\gardenor-service-latest\" is also seen as
             // the service folder.
-            _isService = dir.TrimEnd('\\', '/').EndsWith("gardenor-service-latest", StringComparison.OrdinalIgnoreCase);
+            _isService = dir.TrimEnd('\\', '/').EndsWith(GTSyncConsts.ServiceLatestDir, StringComparison.OrdinalIgnoreCase);
             _workerQueue = new(dir);
 
             Logger.Info("Starting file system watcher for {0}", dir);
@@ -73,8 +75,8 @@ namespace quamebex.FileWatcher
             // Names are relative to the watched folder, so prefixes such as
             // "configuration\database\Backup" match from the root only.
             return e?.Name is null
-                   || e.Name.StartsWith("gardenor_filetree_structure", StringComparison.OrdinalIgnoreCase)
-                   || e.Name.StartsWith(".syncLock", StringComparison.OrdinalIgnoreCase)
+                   || e.Name.StartsWith(GTSyncConsts.FileTreeStructure, StringComparison.OrdinalIgnoreCase)
+                   || e.Name.StartsWith(GTSyncConsts.SyncLockFileName, StringComparison.OrdinalIgnoreCase)
                    || e.Name.StartsWith("serveronly", StringComparison.OrdinalIgnoreCase)
                    || e.Name.StartsWith(@"configuration\database\Backup", StringComparison.OrdinalIgnoreCase)
                    || e.Name.ToLower().EndsWith("Thumbs.db", StringComparison.OrdinalIgnoreCase)
@@ -89,8 +91,8 @@ namespace quamebex.FileWatcher
             return e?.Name is null
                    || Excluded(e)
                    || e.Name.StartsWith("results", StringComparison.OrdinalIgnoreCase)
-                   || e.Name.StartsWith("gardenor-sync-service") && e.Name.EndsWith(".log")
-                   || e.Name.StartsWith("gardenor-control-service") && e.Name.EndsWith(".log")
+                   || e.Name.StartsWith(GTAppConsts.SyncServiceLogName) && e.Name.EndsWith(".log")
+                   || e.Name.StartsWith(GTAppConsts.ControlServiceLogName) && e.Name.EndsWith(".log")
                    || e.Name.ToLower().EndsWith(".restart", StringComparison.OrdinalIgnoreCase)
                    || e.Name.StartsWith("conf", StringComparison.OrdinalIgnoreCase) && e.Name.EndsWith("change.log", StringComparison.OrdinalIgnoreCase);
         }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Management;
 using quamebex.Config;
+using quamebex.Const;
 using Shared.Info;
 using Shared.Utils;
 using Shared.Connection;
@@ -37,7 +38,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
             {
                 Folders = GTFileUtil.CountFolders(new DirectoryInfo(env)),
                 TotalSize = GTFileUtil.DirSize(new DirectoryInfo(env)),
-                FileCount = GTFileUtil.CountFiles(new DirectoryInfo(env), "gardenor_filetree_structure.zip"),
+                FileCount = GTFileUtil.CountFiles(new DirectoryInfo(env), GTSyncConsts.FileTreeStructureZip),
                 GeniusToolsVersion = GetEnvVersion(env),
                 ChangedFiles = 0,
                 ErrorCount = 0

@@ -1,4 +1,5 @@
 using Shared.Info;
+using quamebex.Const;
 
 namespace quamebex.Info;
 
@@ -20,7 +21,7 @@ public class GTSyncInformation : GTSyncInformationDto
     /// </summary>
     private void CheckFileTime(string file)
     {
-        if (file.EndsWith("gardenor_filetree_structure.zip", StringComparison.OrdinalIgnoreCase))
+        if (file.EndsWith(GTSyncConsts.FileTreeStructureZip, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }

@@ -1,3 +1,4 @@
+using quamebex.Const;
 using quamebex.Sync.Worker;
 using Shared.Info;
 using Shared.Connection;
@@ -27,7 +28,7 @@ public class GTUpdateInformation : GTUpdateInformationDto
 
     private void CheckFileTime(string file)
     {
-        if (file.EndsWith("gardenor_filetree_structure.zip", StringComparison.OrdinalIgnoreCase))
+        if (file.EndsWith(GTSyncConsts.FileTreeStructureZip, StringComparison.OrdinalIgnoreCase))
         {
             return;
         }

@@ -12,6 +12,7 @@ using Quartz;
 using Shared.Extensions;
 using Shared.Utils;
 using quamebex.Config;
+using quamebex.Const;
 
 namespace quamebex.Sync
 {
@@ -70,7 +71,7 @@ namespace quamebex.Sync
 
                 #region init structure
 
-                var destStructure = Path.Combine(dest, "gardenor_caddepot_structure.zip");
+                var destStructure = Path.Combine(dest, GTSyncConsts.CadDepotStructureZip);
                 // The structure file is removed first so the environment list is always built from
                 // a freshly fetched copy, never from a stale one left by an earlier run.
                 if (File.Exists(destStructure)) GTFileUtil.DeleteFile(destStructure);

@@ -1,4 +1,5 @@
 using quamebex.Config;
+using quamebex.Const;
 using quamebex.Info;
 using quamebex.Sync.Worker;
 using quamebex.Update;
@@ -104,10 +105,10 @@ namespace quamebex.Sync
             }
 
             Logger.Info("Starting synchronize {0}", environment);
-            var srcLockFile = _syncWorker.SourceHandler.Combine(sourceFolder, ".syncLock");
+            var srcLockFile = _syncWorker.SourceHandler.Combine(sourceFolder, GTSyncConsts.SyncLockFileName);
             // The lock file is built with the source handler but created with File.Create and
             // removed with the destination handler, so the environment path must be a local path.
-            var destLockFile = _syncWorker.SourceHandler.Combine(environment, ".syncLock");
+            var destLockFile = _syncWorker.SourceHandler.Combine(environment, GTSyncConsts.SyncLockFileName);
             var sw = new Stopwatch();
             var updateInfo = new GTUpdateInformation(environment);
             try

@@ -1,5 +1,6 @@
 using gardenor_control_service.Const;
 using quamebex.Config;
+using quamebex.Const;
 using quamebex.Info;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
@@ -46,7 +47,7 @@ namespace quamebex.Connection.Builder
             if (!Directory.Exists(resultDir))
                 Directory.CreateDirectory(resultDir);
 
-            var fileName = Path.Combine(resultDir, "gardenor_satellite_info_" + name + ".json");
+            var fileName = Path.Combine(resultDir, GTSyncConsts.ResultFilePrefix + name + ".json");
 
             if (!_fileDict.ContainsKey(fileName) && File.Exists(fileName))
                 _fileDict[fileName] =

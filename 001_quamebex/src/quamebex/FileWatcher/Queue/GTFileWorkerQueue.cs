@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using quamebex.Config;
+using quamebex.Const;
 using quamebex.Enums;
 using Shared.Extensions;
 using Shared.Utils;
@@ -42,7 +43,7 @@ namespace quamebex.FileWatcher.Queue
             _rootDir = dir;
             // The depot is taken to be the parent of the environment folder.
             _cadDepot = Directory.GetParent(_rootDir.TrimEnd('\\', '/'))?.FullName;
-            SyncLockFile = Path.Combine(dir, ".syncLock");
+            SyncLockFile = Path.Combine(dir, GTSyncConsts.SyncLockFileName);
 
             Logger.Info("Starting queue {0}", dir);
 
@@ -113,7 +114,7 @@ namespace quamebex.FileWatcher.Queue
             {
                 Logger.Error("Can not create JSON file. \nError: {0}", ex);
                 // A failed write removes the snapshot zip.
-                GTFileUtil.DeleteFile(Path.Combine(_rootDir, "gardenor_filetree_structure.zip"));
+                GTFileUtil.DeleteFile(Path.Combine(_rootDir, GTSyncConsts.FileTreeStructureZip));
             }
 
             try
@@ -287,7 +288,7 @@ namespace quamebex.FileWatcher.Queue
 
                 var newName = e.FullPath;
 
-                if (Path.GetFileName(e.OldFullPath) == "gardenor_filetree_structure.json")
+                if (Path.GetFileName(e.OldFullPath) == GTSyncConsts.FileTreeStructureJson)
                 {
                     return;
                 }
@@ -382,7 +383,7 @@ namespace quamebex.FileWatcher.Queue
 
         private void WriteFileTreeStructure()
         {
-            GTFileUtil.WriteStructureZip(_rootDir, "gardenor_filetree_structure", DirObjs);
+            GTFileUtil.WriteStructureZip(_rootDir, GTSyncConsts.FileTreeStructure, DirObjs);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using quamebex.Const;
 using quamebex.Sync.Worker;
 using Newtonsoft.Json;
 using NLog;
@@ -105,8 +106,8 @@ namespace quamebex.Sync.Handler
         {
             try
             {
-                string web = Combine(sourceFolder, "gardenor_filetree_structure.zip");
-                string dest = Path.Combine(env, "gardenor_filetree_structure.zip");
+                string web = Combine(sourceFolder, GTSyncConsts.FileTreeStructureZip);
+                string dest = Path.Combine(env, GTSyncConsts.FileTreeStructureZip);
 
                 CopyFromWeb(web, dest);
                 return ZipToMetaData(dest);
@@ -133,8 +134,8 @@ namespace quamebex.Sync.Handler
 
         public virtual IEnumerable<string> GetEnvironmentNames(string source, string destination)
         {
-            string web = Combine(source, "gardenor_caddepot_structure.zip");
-            string temp = Path.Combine(destination, "gardenor_caddepot_structure.zip");
+            string web = Combine(source, GTSyncConsts.CadDepotStructureZip);
+            string temp = Path.Combine(destination, GTSyncConsts.CadDepotStructureZip);
             CopyFromWeb(web, temp);
             return ZipToCadDepotList(temp);
         }

@@ -1,6 +1,8 @@
 namespace quamebex.Sync.Handler
 {
+	using Const;
 	using Enums;
+	using Shared.Const;
 	using Shared.Utils;
 	using System;
 	using System.Collections.Generic;
@@ -30,7 +32,7 @@ namespace quamebex.Sync.Handler
 		{
 			// The per-environment structure zip is excluded so it does not count toward the
 			// environment's file total.
-			return GTFileUtil.CountFiles( new DirectoryInfo( dirName ), "gardenor_filetree_structure.zip" );
+			return GTFileUtil.CountFiles( new DirectoryInfo( dirName ), GTSyncConsts.FileTreeStructureZip );
 		}
 
 		public override long CountFolders( string dirName )
@@ -116,8 +118,8 @@ namespace quamebex.Sync.Handler
 
 		public override IEnumerable<string> GetEnvironmentNames( string source, string destination )
 		{
-			string srcStructureZipFilePath = Path.Combine( source, "gardenor_caddepot_structure.zip" );
-			string dstStructureZipFilePath = Path.Combine( destination, "gardenor_caddepot_structure.zip" );
+			string srcStructureZipFilePath = Path.Combine( source, GTSyncConsts.CadDepotStructureZip );
+			string dstStructureZipFilePath = Path.Combine( destination, GTSyncConsts.CadDepotStructureZip );
 
 			GTFileInfo fi = new GTFileInfo( new GTMetaData( srcStructureZipFilePath, GTPathType.File, source ), source, Combine );
 			// The environment list is first copied next to the destination and then read from that
@@ -126,7 +128,7 @@ namespace quamebex.Sync.Handler
 
 			Logger.Info( "Copy {0} zu {1}", srcStructureZipFilePath, dstStructureZipFilePath );
 
-			return ZipToCadDepotList( Path.Combine( destination, "gardenor_caddepot_structure.zip" ) );
+			return ZipToCadDepotList( Path.Combine( destination, GTSyncConsts.CadDepotStructureZip ) );
 		}
 
 		public override string GetEnvVersion( string env )
@@ -144,10 +146,10 @@ namespace quamebex.Sync.Handler
 		{
 			try
 			{
-				string localZipPath = Path.Combine( GTGlobals.CadDepot, env, "gardenor_filetree_structure.zip" );
+				string localZipPath = Path.Combine( GTGlobals.CadDepot, env, GTSyncConsts.FileTreeStructureZip );
 				// The structure zip is copied into the local environment folder under
 				// GTGlobals.CadDepot before it is parsed.
-				Worker.CopyFile( sourceFolder, localZipPath, new GTFileInfo( new FileInfo( Path.Combine( sourceFolder, "gardenor_filetree_structure.zip" ) ) ) );
+				Worker.CopyFile( sourceFolder, localZipPath, new GTFileInfo( new FileInfo( Path.Combine( sourceFolder, GTSyncConsts.FileTreeStructureZip ) ) ) );
 				return ZipToMetaData( localZipPath );
 			}
 			catch
@@ -186,7 +188,7 @@ namespace quamebex.Sync.Handler
 				value.Add( dir, new Info.GTSyncInformation() );
 				value[dir].Folders = GTFileUtil.CountFolders( new DirectoryInfo( dir ) );
 				value[dir].TotalSize = GTFileUtil.DirSize( new DirectoryInfo( dir ) );
-				value[dir].FileCount = GTFileUtil.CountFiles( new DirectoryInfo( dir ), "gardenor_filetree_structure.zip" );
+				value[dir].FileCount = GTFileUtil.CountFiles( new DirectoryInfo( dir ), GTSyncConsts.FileTreeStructureZip );
 				value[dir].GeniusToolsVersion = GetEnvVersion( dir );
 				value[dir].ChangedFiles = 0;
 				value[dir].ErrorCount = 0;
@@ -214,16 +216,16 @@ namespace quamebex.Sync.Handler
 		{
 			if ( key != null )
 			{
-				if ( destinationFile.EndsWith( "quamebex.exe" ) )
+				if ( destinationFile.EndsWith( GTAppConsts.SyncServiceExe ) )
 				{
 					// The running service executables cannot be overwritten, so they are written
 					// under an "_update" name instead; this must match the renaming in WriteFile.
-					destinationFile = destinationFile.Replace( "quamebex.exe", "quamebex_update.exe" );
+					destinationFile = destinationFile.Replace( GTAppConsts.SyncServiceExe, GTAppConsts.SyncServiceUpdateExe );
 				}
 
-				if ( destinationFile.EndsWith( "gardenor_control_service.exe" ) )
+				if ( destinationFile.EndsWith( GTAppConsts.ControlServiceExe ) )
 				{
-					destinationFile = destinationFile.Replace( "gardenor_control_service.exe", "gardenor_control_service_update.exe" );
+					destinationFile = destinationFile.Replace( GTAppConsts.ControlServiceExe, GTAppConsts.ControlServiceUpdateExe );
 				}
 
 				File.SetCreationTime( destinationFile, key.LastAccessTime );
@@ -267,14 +269,14 @@ namespace quamebex.Sync.Handler
 			// The reader is closed here, so ownership of the passed stream moves to this method.
 			reader.Close();
 
-			if ( destination.EndsWith( "quamebex.exe" ) )
+			if ( destination.EndsWith( GTAppConsts.SyncServiceExe ) )
 			{
-				destination = destination.Replace( "quamebex.exe", "quamebex_update.exe" );
+				destination = destination.Replace( GTAppConsts.SyncServiceExe, GTAppConsts.SyncServiceUpdateExe );
 			}
 
-			if ( destination.EndsWith( "gardenor_control_service.exe" ) )
+			if ( destination.EndsWith( GTAppConsts.ControlServiceExe ) )
 			{
-				destination = destination.Replace( "gardenor_control_service.exe", "gardenor_control_service_update.exe" );
+				destination = destination.Replace( GTAppConsts.ControlServiceExe, GTAppConsts.ControlServiceUpdateExe );
 			}
 
 			// Overwrites any existing destination file.

@@ -1,5 +1,6 @@
 namespace quamebex.Sync.Handler
 {
+	using Const;
 	using Enums;
 	using Info;
 	using System.Collections.Generic;
@@ -7,6 +8,7 @@ namespace quamebex.Sync.Handler
 	using System.Linq;
 	using System.Threading;
 	using Worker;
+	using Shared.Const;
 
 	/// <summary>
 	/// Destination side of a sync: compares the local tree against the source listing and applies
@@ -163,7 +165,7 @@ namespace quamebex.Sync.Handler
 			//
 			// Change done files to conf files for gardenor-service-latest folder.
 			//
-			if ( FolderPath.TrimEnd( '\\', '/' ).EndsWith( "gardenor-service-latest", System.StringComparison.OrdinalIgnoreCase ) )
+			if ( FolderPath.TrimEnd( '\\', '/' ).EndsWith( GTSyncConsts.ServiceLatestDir, System.StringComparison.OrdinalIgnoreCase ) )
 			{
 				AdjustDoneFileExtensions( sourceFolder );
 			}
@@ -207,7 +209,7 @@ namespace quamebex.Sync.Handler
 				Thread.Sleep( 1 );
 				try
 				{
-					if ( filePath.EndsWith( "gardenor_filetree_structure.zip" ) )
+					if ( filePath.EndsWith( GTSyncConsts.FileTreeStructureZip ) )
 					{
 						// The local structure zip is never deleted, even though it is not in the
 						// source listing.
@@ -230,8 +232,8 @@ namespace quamebex.Sync.Handler
 						 !filePath.EndsWith( "gardenor_update.0.log" ) &&
 						 !filePath.EndsWith( "gardenor_update.1.log" ) &&
 						 !filePath.EndsWith( "restart.bat" ) &&
-						 !filePath.EndsWith( "quamebex_update.exe" ) &&
-						 !filePath.EndsWith( "gardenor_control_service_update.exe" ) )
+						 !filePath.EndsWith( GTAppConsts.SyncServiceUpdateExe ) &&
+						 !filePath.EndsWith( GTAppConsts.ControlServiceUpdateExe ) )
 					{
 						hasChanges = true;
 					}

@@ -4,9 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
+using quamebex.Const;
 using quamebex.Info;
 using quamebex.Sync.Handler;
 using NLog;
+using Shared.Const;
 using Shared.Extensions;
 
 namespace quamebex.Sync.Worker
@@ -70,7 +72,7 @@ namespace quamebex.Sync.Worker
 
             // The old file tree is deleted first, so the check below only sees a tree fetched
             // during this run.
-            DestinationHandler.DeleteFile(Path.Combine(environment, "gardenor_filetree_structure.zip"));
+            DestinationHandler.DeleteFile(Path.Combine(environment, GTSyncConsts.FileTreeStructureZip));
             var initMessage = SourceHandler.Init(sourceFolder, environment);
 
             if (!initMessage.IsEmpty())
@@ -106,7 +108,7 @@ namespace quamebex.Sync.Worker
             #region meta data
 
             // Metadata is fetched only when no tree file exists for this environment yet.
-            var zipPath = Path.Combine(DestinationHandler.GetRoot(), environment, "gardenor_filetree_structure.zip");
+            var zipPath = Path.Combine(DestinationHandler.GetRoot(), environment, GTSyncConsts.FileTreeStructureZip);
             if (File.Exists(zipPath))
             {
                 return changed;
@@ -280,7 +282,7 @@ namespace quamebex.Sync.Worker
         private static bool ShouldRestartAfterCopy(GTFileInfo sourceFile, string sourceRoot, string destination)
         {
             // Replacing the control executable or anything under conf requires a restart.
-            if (destination.EndsWith("gardenor_control_service.exe", StringComparison.OrdinalIgnoreCase))
+            if (destination.EndsWith(GTAppConsts.ControlServiceExe, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
