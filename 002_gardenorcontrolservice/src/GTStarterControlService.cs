@@ -242,15 +242,13 @@ public class GTStarterControlService : BackgroundService
     {
         if (IsServiceRegistered(GTAppConsts.SyncServiceName))
         {
-            var components = new List<IGTManagedComponent>(1)
+            return new List<IGTManagedComponent>(1)
             {
                 new GTServiceComponent(
                     GTAppConsts.SyncServiceName,
                     Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GTAppConsts.SyncServiceExe),
                     GTAppConsts.SyncServiceUpdateExe)
             };
-
-            return components;
         }
 
         // An unregistered sync service hands control to the updater and stops the host. The empty

@@ -92,8 +92,7 @@ namespace Shared.Logging
                 AutoFlush = true,
             };
             RetryingTargetWrapper retryWrapper = new RetryingTargetWrapper(name + "Retry", target, 5, 100);
-            AsyncTargetWrapper asyncWrapper = new AsyncTargetWrapper(name + "AsyncWrapper", retryWrapper);
-            return asyncWrapper;
+            return new AsyncTargetWrapper(name + "AsyncWrapper", retryWrapper);
     }
 }
 }

@@ -105,8 +105,7 @@ public class GTServiceConfig : GTAbstractConfig
         }
 
         // if URL without scheme is passed, load it with http protocol
-        string url = this[ServiceRestBaseAddress].StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? this[ServiceRestBaseAddress] ?? "" : "http://" + this[ServiceRestBaseAddress] + ":" + this[ServiceRestPort];
-        BaseUrl = url;
+        BaseUrl = this[ServiceRestBaseAddress].StartsWith("http://", StringComparison.OrdinalIgnoreCase) ? this[ServiceRestBaseAddress] ?? "" : "http://" + this[ServiceRestBaseAddress] + ":" + this[ServiceRestPort];
 
         bool validUrl = Uri.TryCreate(BaseUrl, UriKind.Absolute, out Uri uriResult)
                         && uriResult.Scheme == Uri.UriSchemeHttp;

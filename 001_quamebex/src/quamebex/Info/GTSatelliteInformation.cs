@@ -18,9 +18,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
     public GTSatelliteInformation()
     {
         // Process start time is converted to UTC before being stored as text.
-        var procTime = Process.GetCurrentProcess().StartTime;
-        procTime = procTime.ToUniversalTime();
-        LastStarted = procTime.ToString();
+        LastStarted = Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString();
         Version = typeof(GTStarterSyncService).Assembly.GetName().Version?.ToString();
         LicenseServer = GTGlobals.Config["service.lic.server"];
         LastShutdown = string.Empty;
@@ -56,9 +54,7 @@ public class GTSatelliteInformation : GTSatelliteInformationDto
 
     public GTSatelliteInformation(GTShareConfig share)
     {
-        var procTime = Process.GetCurrentProcess().StartTime;
-        procTime = procTime.ToUniversalTime();
-        LastStarted = procTime.ToString();
+        LastStarted = Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString();
         Version = typeof(GTStarterSyncService).Assembly.GetName().Version?.ToString();
         LicenseServer = GTGlobals.Config["service.lic.server"];
         LastShutdown = string.Empty;

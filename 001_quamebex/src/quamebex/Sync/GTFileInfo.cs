@@ -42,7 +42,6 @@ namespace quamebex.Sync
             // Uses the handler's combine so the path separator fits the share type.
             FullName = combine(new[] { DirectoryName, metaData.Name});
             Length = metaData.Size;
-            LastWriteTime = metaData.LastWriteTime;
             Name = metaData.Name;
             LastAccessTimeUtc = metaData.LastAccessTimeUtc;
             LastWriteTime = metaData.LastWriteTime;

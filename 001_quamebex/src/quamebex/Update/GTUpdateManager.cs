@@ -40,10 +40,9 @@ namespace quamebex.Update
             // Count 1 matches the single Signal in GTSyncer, also when the folder is already
             // syncing and it returns early.
             var waitHandle = new CountdownEvent(1);
-            Action action = UpdateService;
             // ReSharper disable once ObjectCreationAsStatement
             new GTSyncer(GTGlobals.Config[GTServiceConfig.ServiceUpdateSource], AppDomain.CurrentDomain.BaseDirectory,
-                worker, waitHandle, action, false, true);
+                worker, waitHandle, UpdateService, false, true);
             waitHandle.Wait();
         }
 
