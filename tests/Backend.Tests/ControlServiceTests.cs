@@ -9,7 +9,7 @@ using quamebex.Config;
 
 namespace Backend.Tests;
 
-/// <summary>Jobs 13, 14, 15 and 19: the control service as its host runs it.</summary>
+/// <summary>The control service as its host runs it: start, hubs, done files and stop.</summary>
 public sealed class ControlServiceTests : IDisposable
 {
     private static readonly string Services = Path.Combine(AppContext.BaseDirectory, "services");

@@ -13,8 +13,8 @@ using Shared.Info;
 namespace Backend.Tests;
 
 /// <summary>
-/// Job 14 and the hub side of jobs 4, 5, 6, 8, 10 and 12: the main's hub host with the sync
-/// service's own connections of a main and of a satellite.
+/// The main's hub host with the sync service's own connections of a main and of a satellite, and
+/// the hub side of the jobs that send or answer through them.
 /// </summary>
 public sealed class HubTests : IDisposable
 {

@@ -8,7 +8,7 @@ using quamebex.Lics;
 
 namespace Backend.Tests;
 
-/// <summary>Jobs 2, 3, 4 and 7: what the main does while files change.</summary>
+/// <summary>What the main does while files change.</summary>
 public class MainFileJobTests
 {
     [Fact]

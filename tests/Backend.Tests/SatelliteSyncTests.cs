@@ -17,7 +17,7 @@ using Shared.Utils;
 
 namespace Backend.Tests;
 
-/// <summary>Jobs 8 to 12 and 20: the satellite's start, its sync job and its sources.</summary>
+/// <summary>The satellite's start, its sync job and its sources, and the starter's satellite list.</summary>
 public class SatelliteSyncTests
 {
     private static readonly DateTime SourceTime = new(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);

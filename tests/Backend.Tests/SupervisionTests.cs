@@ -1,6 +1,6 @@
 namespace Backend.Tests;
 
-/// <summary>Jobs 13 (firewall rule), 16, 17 and 18: the installed control service as its host runs it.</summary>
+/// <summary>The installed control service as its host runs it: firewall rule, supervision, updates and hand-over.</summary>
 public class SupervisionTests
 {
     private const string SyncService = "GENIUS TOOLS Starter Sync Service";

@@ -5,7 +5,7 @@ using quamebex.Lics;
 
 namespace Backend.Tests;
 
-/// <summary>Job 1: the config, its rules and checks, and the licence session.</summary>
+/// <summary>The sync service's start: the config, its rules and checks, and the licence session.</summary>
 public class SyncServiceStartTests
 {
     [Fact]
