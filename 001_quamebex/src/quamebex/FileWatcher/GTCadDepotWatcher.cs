@@ -112,13 +112,13 @@ namespace quamebex.FileWatcher
             WriteCadDepotStructure();
         }
 
-        private void CreateEnvironmentWatcher(string p)
+        private void CreateEnvironmentWatcher(string path)
         {
-            Logger.Info("Starting file watcher for directory {0}", p);
+            Logger.Info("Starting file watcher for directory {0}", path);
 
             // TryAdd keeps the first watcher for a path; a second one built in a race is not
             // stored and never stopped.
-            _watchers.TryAdd(p, new(p));
+            _watchers.TryAdd(path, new(path));
         }
 
         private void CreateNew(object sender, FileSystemEventArgs e)
