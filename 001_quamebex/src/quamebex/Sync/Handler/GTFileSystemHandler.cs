@@ -128,7 +128,7 @@ namespace quamebex.Sync.Handler
 
 			Logger.Info( "Copy {0} zu {1}", srcStructureZipFilePath, dstStructureZipFilePath );
 
-			return ZipToCadDepotList( Path.Combine( destination, GTSyncConsts.CadDepotStructureZip ) );
+			return ZipToCadDepotList( dstStructureZipFilePath );
 		}
 
 		public override string GetEnvVersion( string env )
